@@ -15,6 +15,17 @@ internal readonly record struct MeleeHitRequest(
     Vector3 Position,
     MeleeHitEffects Effects) : IBroadcast;
 
+/// <summary>
+/// The melee upgrades a hit asks the server to apply; sent as one byte.
+/// </summary>
+[System.Flags]
+internal enum MeleeHitEffects : byte
+{
+    None = 0,
+    Cleave = 1,
+    Bleed = 2
+}
+
 internal readonly record struct CleaveFeedbackBroadcast(
     Vector3 Position,
     int Damage,

@@ -20,6 +20,18 @@ internal readonly record struct ExoticUpgrade(
     Color BadgeColor,
     UpgradeTargets Targets);
 
+/// <summary>
+/// The kinds of item an exotic upgrade fits.
+/// </summary>
+[Flags]
+internal enum UpgradeTargets
+{
+    None = 0,
+    ProjectileWeapon = 1,
+    Knife = 2,
+    Knuckles = 4
+}
+
 internal static class UpgradeState
 {
     /// <summary>Install-local provider identity.</summary>
@@ -84,7 +96,7 @@ internal static class UpgradeState
             UpgradeApi.Register(new UpgradeDefinition(
                 entry.Id,
                 entry.DisplayName,
-                UpgradeCore.UpgradeScope.Item,
+                UpgradeCore.UpgradeScope.ItemModel,
                 ReadIconPng(entry.IconResource),
                 entry.BadgeColor,
                 target => target.Item && IsCompatible(target.Item, captured),

@@ -8,7 +8,7 @@ using HarmonyLib;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using LanvoRo.UpgradeCore;
+using UpgradeCore;
 using UnityEngine;
 using UnityEngine.UI;
 using System.Text;
@@ -16,6 +16,20 @@ using Object = System.Object;
 
 namespace ExoticUpgrades
 {
+    /// <summary>
+    /// The upgrade flags a shot carries; sent as one byte.
+    /// </summary>
+    [Flags]
+    internal enum ProjectileEffects : byte
+    {
+        None = 0,
+        Homing = 1,
+        Explosive = 2,
+        Ricochet = 4,
+        SlowMo = 8,
+        SplitShot = 16
+    }
+
     /// <summary>
     /// Immutable set of upgrade flags and tuning numbers that travels with a shot, so every peer
     /// simulates the same bullet behaviour. It has value equality over all fifteen fields.

@@ -209,6 +209,21 @@ internal sealed class UpgradeSidecar
     public List<string> LegacyMigratedPlayers = new();
 }
 
+/// <summary>One SaveGame upgrade entry: a context, a player (SteamID as invariant text), a scope, a subject and an upgrade.</summary>
+[Serializable]
+public sealed class UpgradeStateRecord
+{
+    public string ContextId = "";
+    public string PlayerId = "";
+    public byte Scope;
+    public string SubjectId = "";
+    public string UpgradeId = "";
+    public int Stacks;
+    public bool Enabled;
+
+    internal UpgradeStateRecord Copy() => (UpgradeStateRecord)MemberwiseClone();
+}
+
 /// <summary>Small owned serializer seam.</summary>
 internal static class UpgradeSidecarCodec
 {

@@ -150,6 +150,15 @@ public sealed class UpgradeRules
  public IReadOnlyCollection<string>? Triggers=>_triggers;
 }
 
+/// <summary>
+/// Global state lives in Upgrade Core's config file; SaveGame state lives in records saved with the game.
+/// </summary>
+public enum UpgradeLifetime : byte
+{
+ Global,
+ SaveGame
+}
+
 public sealed class UpgradeContextDefinition
 {
  public UpgradeContextDefinition(string id,UpgradeLifetime lifetime)

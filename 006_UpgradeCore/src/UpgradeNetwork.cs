@@ -150,7 +150,7 @@ internal static class UpgradeNetwork
         if (!player) return;
         Item item = null;
         UpgradeTarget target;
-        if (message.Scope == (byte)UpgradeScope.Character) target = UpgradeTarget.ForPlayer(player);
+        if (message.Scope == (byte)UpgradeScope.Player) target = UpgradeTarget.ForPlayer(player);
         else if (byte.TryParse(message.SubjectId, out byte itemId) &&
                  (item = GameInfo.IDToItem(itemId)))
             target = UpgradeTarget.ForItemModel(player, item);
@@ -265,7 +265,7 @@ internal static class UpgradeNetwork
     private static LegacyImportBroadcast ReadLegacy(Reader reader)
     {
         int playerObjectId = reader.ReadInt32();
-        int count = Math.Min(reader.ReadUInt16(), MaximumLegacyEntries + 1);
+        int count = Math.Min((int)reader.ReadUInt16(), MaximumLegacyEntries + 1);
         LegacyUpgrade[] upgrades = new LegacyUpgrade[count];
         for (int i = 0; i < count; i++)
             upgrades[i] = new LegacyUpgrade(reader.ReadUInt8Unpacked(), reader.ReadStringAllocated(),

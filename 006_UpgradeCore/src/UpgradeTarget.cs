@@ -11,6 +11,8 @@ public enum UpgradeScope : byte
 	ItemModel
 }
 
+// The older UpgradeTarget, superseded by the one in UpgradeApi.cs; kept out of the build.
+#if UPGRADECORE_0_1
 public readonly record struct UpgradeTarget(
 	ulong PlayerId,
 	UpgradeScope Scope,
@@ -54,3 +56,4 @@ public readonly record struct UpgradeTarget(
 	}
 
 }
+#endif

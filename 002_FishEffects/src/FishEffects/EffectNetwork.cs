@@ -22,9 +22,9 @@ internal static class EffectNetwork
                 TimedEffects.DisplayName(effect),
                 LoadPng(style.Resource),
                 style.Color,
-                SecondsBetweenTicks: timed ? RegenerationInterval : 0f,
-                OnTick: timed ? TickRegeneration : null,
-                InheritOnDeath: true));
+                tickInterval: timed ? RegenerationInterval : 0f,
+                onTick: timed ? TickRegeneration : null,
+                removeOnDeath: true));
         }
     }
 

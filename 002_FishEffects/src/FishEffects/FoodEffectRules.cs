@@ -30,8 +30,8 @@ internal static class FoodEffectRules
         ];
         FoodEffect[] expected =
         [
-            new(TimedEffect.None, 0f, PoisonCoughbagEffect: true), new(TimedEffect.Resistance, 50f), new(TimedEffect.Regeneration, 40f),
-            new(TimedEffect.Slowness, 30f), new(TimedEffect.FastBite, 60f), new(TimedEffect.None, 0f, IndigestionEffect: true),
+            new(TimedEffect.None, 0f, Poison: true), new(TimedEffect.Resistance, 50f), new(TimedEffect.Regeneration, 40f),
+            new(TimedEffect.Slowness, 30f), new(TimedEffect.FastBite, 60f), new(TimedEffect.None, 0f, Fire: true),
             new(TimedEffect.FastBite, 60f),
         ];
         // SequenceEqual relies on FoodEffect value equality, so every field, including both flags,
@@ -47,7 +47,7 @@ internal static class FoodEffectRules
         CookState state = GetCookState(cookness);
         // Burnt is checked before hazards, so even a toxic or indigestible species gives only
         // indigestion once burnt.
-        if (state == CookState.Burnt) return new(TimedEffect.None, 0f, IndigestionEffect: true);
+        if (state == CookState.Burnt) return new(TimedEffect.None, 0f, Fire: true);
         if (TryResolveHazard(species, state, out FoodEffect hazard)) return hazard;
         // Unknown species default to FastBite, so fish from other mods still get an effect.
         TimedEffect effect = SpeciesEffects.TryGetValue(species, out TimedEffect match) ? match : TimedEffect.FastBite;
@@ -58,10 +58,10 @@ internal static class FoodEffectRules
     {
         // Indigestible species never reach the species table: raw poisons, cooked gives a fixed 30
         // s of slowness.
-        if (Indigestible.Contains(species)) { effect = state == CookState.Raw ? new(TimedEffect.None, 0f, PoisonCoughbagEffect: true) : new(TimedEffect.Slowness, 30f); return true; }
+        if (Indigestible.Contains(species)) { effect = state == CookState.Raw ? new(TimedEffect.None, 0f, Poison: true) : new(TimedEffect.Slowness, 30f); return true; }
         // Toxic species only poison when raw; cooked they fall through to their table effect, e.g.
         // cooked Pufferfish gives 50 s of Resistance.
-        if (state == CookState.Raw && Toxic.Contains(species)) { effect = new(TimedEffect.None, 0f, PoisonCoughbagEffect: true); return true; }
+        if (state == CookState.Raw && Toxic.Contains(species)) { effect = new(TimedEffect.None, 0f, Poison: true); return true; }
         effect = default;
         return false;
     }

@@ -5,11 +5,13 @@ using System.Reflection;
 
 namespace StatusCore;
 
-[BepInAutoPlugin(id: Id, name: "Status Core", version: "0.1.0")]
+[BepInPlugin(Id, "Status Core", "0.1.0")]
 [BepInDependency("LanvoRo.NativeStatusUI", BepInDependency.DependencyFlags.SoftDependency)]
 public partial class Plugin : BaseUnityPlugin
 {
     public const string Id = "LanvoRo.StatusCore";
+    public static string Name => "Status Core";
+    public static string Version => "0.1.0";
 
     /// <summary>
     /// Assigned in Awake; it is null before then.
