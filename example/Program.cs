@@ -24,7 +24,11 @@ public static class Program
             Console.Error.WriteLine("usage: Example host|client [--port N] [--data DIR] [--name NAME] [--steam ID] [--plugins DIR]");
             return 2;
         }
-        var options = new GameOptions { Port = 7777, DataDir = "data", Name = args[0] == "host" ? "Host" : "Client" };
+        var host = args[0] == "host";
+        var options = new GameOptions
+        {
+            Port = 7777, DataDir = "data", Name = host ? "Host" : "Client", SteamId = host ? 76561190000000001UL : 76561190000000002UL
+        };
         var plugins = AppContext.BaseDirectory;
         for (var i = 1; i + 1 < args.Length; i += 2)
         {
@@ -38,15 +42,12 @@ public static class Program
                 default: Console.Error.WriteLine($"unknown option {args[i]}"); return 2;
             }
         }
-        if (options.SteamId == 0)
-            options.SteamId = 76561190000000000UL + (ulong)(args[0] == "host" ? 1 : 2);
-
         Paths.ConfigPath = Path.Combine(options.DataDir, "config");
         Chainloader.Start(plugins);
-        if (args[0] == "host")
+        if (host)
         {
             GameHost.StartHost(options);
-            Console.WriteLine($"Hosting on 127.0.0.1:{GameHost.ListenPort} as {options.Name}.");
+            Console.WriteLine(GameHost.ListenPort > 0 ? $"Hosting on 127.0.0.1:{GameHost.ListenPort} as {options.Name}." : $"Hosting as {options.Name}.");
         }
         else
         {
@@ -224,7 +225,7 @@ public static class Program
         {
             var shown = each.Body.LowerBody.GetComponentsInChildren<Transform>(true)
                 .Where(root => root.name == "Visual" && root.gameObject.activeInHierarchy && root.childCount > 0)
-                .Select(visual => $"{visual.GetChild(0).name.Replace(" Body Display", "")} as {visual.parent.name} on {visual.parent.parent.name}");
+                .Select(visual => $"{visual.GetChild(0).name.Replace(" Body Display", "").Replace("(Clone)", "")} as {visual.parent.name} on {visual.parent.parent.name}");
             text.AppendLine($"{each.SteamName}: {string.Join("; ", shown.DefaultIfEmpty("no weapons shown"))}");
         }
         return text.ToString().TrimEnd();

@@ -1,4 +1,4 @@
-// Stand-in for the game: the combat part of a game's start (projectile manager, slot machine, dynamite, a level wall), the weapons' combat data and the host's combat commands, plain; only what the start and the tests call.
+// Stand-in for the game: the combat part of a game's start (projectile manager, slot machine, dynamite, a level wall), the weapons' combat data and the host's combat commands, plain; only what the plug-ins and the start call.
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -44,7 +44,7 @@ public partial class GameHost
 
     // The combat objects of a game (every peer): projectile manager, slot machine and its manager, the dynamite,
     // a level wall ahead of the players; shots and rolls are replicated from here on.
-    private static void CreateCombat()
+    static partial void StartCombat()
     {
         CombatNet.SetSerializers();
         if (InstanceFinder.IsServerStarted)

@@ -1,4 +1,4 @@
-// Stand-in for the game: explosives and their effects, damage numbers and particles, plain (they print what would be seen); only what the plug-ins and the start call.
+// Stand-in for the game: explosives and their effects, damage numbers and particles (printed), plain; only what the plug-ins and the start call.
 using UnityEngine;
 
 // How an explosive blows up: its name, radius, force and damage.

@@ -35,6 +35,9 @@ public partial class GameHost
     public static VitalsUI VitalsUI { get; private set; }
     public static WeaponUI WeaponUI { get; private set; }
 
+    // G2's combat objects and shot/roll replication (CombatHost.cs).
+    static partial void StartCombat();
+
     // Hosts a game: server and local client, optional TCP listening, the Server object, HUD, local player and the save.
     public static Player StartHost(GameOptions options)
     {
@@ -46,6 +49,7 @@ public partial class GameHost
         GameNet.RegisterClient();
         GameNet.SpawnServer();
         CreateUi();
+        StartCombat();
         var player = GameNet.SpawnPlayer(InstanceFinder.ClientManager.Connection, options.Name, options.SteamId);
         if (!SaveManager.SelectServer(options.SaveName))
             SaveManager.CreateServer(options.SaveName);
@@ -59,6 +63,7 @@ public partial class GameHost
         NetworkManager.StartClient(options.Address, options.Port);
         GameNet.RegisterClient();
         CreateUi();
+        StartCombat();
         InstanceFinder.ClientManager.Broadcast(new JoinBroadcast(options.Name, options.SteamId));
     }
 

@@ -97,7 +97,7 @@ public static class StatusApi
   ActiveStatus active=ServerStatuses[key];StatusDefinition definition=Definitions[key.StatusId];StatusRemovalReason? reason=RemovalReason(active,definition,now);
   // A target that is gone gets no removal message, since there is no owner left to notify; every
   // other reason sends one.
-  if(reason!=null){Remove(key,reason.Value,reason!=StatusRemovalReason.TargetUnavailable);return;}if(definition.TickInterval<=0||now<active.NextTick)return;
+  if(reason!=null){Remove(key,reason.Value,reason!=StatusRemovalReason.TargetUnavailable||active.Target&&!active.Target.IsDeinitializing);return;}if(definition.TickInterval<=0||now<active.NextTick)return;
   definition.OnTick?.Invoke(Context(key.StatusId,active,now));active.NextTick=now+definition.TickInterval;
  }
  private static StatusRemovalReason? RemovalReason(ActiveStatus active,StatusDefinition definition,float now)
