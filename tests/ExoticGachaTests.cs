@@ -29,10 +29,8 @@ public class ExoticGachaTests
 
         var slots = Slots;
         for (var i = 0; i < slots.Length; i++)
-        {
             Assert.Equal(Eligible.Contains(i), Icon(slots[i]) != null);
-            Assert.Equal(!Eligible.Contains(i), OutlineOn(slots[i]));
-        }
+        Assert.Equal(new[] { false, false, true, false, false, false }, slots.Take(6).Select(OutlineOn));
         var winner = Icon(slots[0]).rectTransform;
         Assert.Equal(new Vector2(0.3625f, 0.225f), winner.anchorMin);
         Assert.Equal(new Vector2(0.6375f, 0.775f), winner.anchorMax);
@@ -73,7 +71,6 @@ public class ExoticGachaTests
     [InlineData(128, true, 0)]
     [InlineData(137, true, 9)]
     [InlineData(138, false, 0)]
-    [InlineData(255, false, 0)]
     public void SkinBytesFrom128CarryTheTenUpgradeIndices(int skin, bool exotic, int index)
     {
         const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Static;

@@ -1,3 +1,4 @@
+using System;
 using ExoticUpgrades;
 using FishNet;
 using StatusCore;
@@ -7,9 +8,11 @@ using Exotics = ExoticUpgrades.UpgradeState;
 
 namespace Tests;
 
-public class MeleeUpgradeTests
+public class MeleeUpgradeTests : IDisposable
 {
     private const string Bleeding = "LanvoRo.ExoticUpgrades.Bleeding";
+
+    public void Dispose() => GameHost.FriendlyFire(false);
 
     [Fact]
     public void MeleeUpgradesPursueBleedCleaveKnockBackAndPunchTwice()
@@ -135,7 +138,7 @@ public class MeleeUpgradeTests
         }
         finally
         {
-            Object.Destroy(rock.gameObject);
+            UnityEngine.Object.Destroy(rock.gameObject);
         }
     }
 }
