@@ -25,19 +25,9 @@ public sealed class UpgradeState
 	/// Throws if the id is not registered or does not fit the target. Returns false, without saving
 	/// or raising the event, when already owned.
 	/// </summary>
-	public bool Grant(UpgradeTarget target, string upgradeId)
-	{
-		var value = CompatibleDefinition(target, upgradeId);
-		// On a SaveGame context owning is having a stack, so a grant adds the first one.
-		if (IsSaveGame(ActiveId)) return !IsOwned(target, upgradeId) && AddStacks(ActiveId, target, upgradeId, 1);
-		var owned = Entry(_owned, target, value, "Owned", false);
-		if (owned.Value) return false;
-
-		owned.Value = true;
-		Save();
-		Granted?.Invoke(target, value);
-		return true;
-	}
+	public bool Grant(UpgradeTarget target, string upgradeId) =>
+		// Owning is having a stack, so a grant adds the first one.
+		!IsOwned(target, upgradeId) && AddStacks(ActiveId, target, upgradeId, 1);
 
 	public bool IsOwned(UpgradeTarget target, string upgradeId)
 	{

@@ -1,7 +1,9 @@
 // Stand-in for the networking library: serializing broadcasts with the plug-ins' writers/readers and dispatching them to handlers, plain; only what the plug-ins call.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using FishNet.Connection;
+using FishNet.Managing.Transport;
 using FishNet.Serializing;
 using FishNet.Transporting;
 using UnityEngine;
@@ -30,6 +32,22 @@ namespace FishNet.Managing
             Func<Reader, T> read = GenericReader<T>.Read
                 ?? throw new InvalidOperationException($"No GenericReader set for broadcast {Name<T>()}.");
             return read(new Reader(payload));
+        }
+
+        /// <summary>Handles the packets queued so far, one at a time; a failing one is printed and the rest go on.</summary>
+        public static void Drain(ConcurrentQueue<Packet> inbox, Action<Packet> handle)
+        {
+            for (int count = inbox.Count; count > 0 && inbox.TryDequeue(out Packet packet); count--)
+            {
+                try
+                {
+                    handle(packet);
+                }
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
+                }
+            }
         }
     }
 

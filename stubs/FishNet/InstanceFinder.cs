@@ -18,6 +18,5 @@ namespace FishNet
 
         public static bool IsClientStarted => ClientManager != null && ClientManager.Started;
 
-        public static bool IsHostStarted => IsServerStarted && IsClientStarted;
     }
 }

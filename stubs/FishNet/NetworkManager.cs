@@ -30,9 +30,6 @@ namespace FishNet.Managing
             return manager;
         }
 
-        /// <summary>A server without a local client.</summary>
-        public static NetworkManager StartServerOnly() => Create("NetworkManager (server)", true, false);
-
         /// <summary>Joins a host over TCP on the loopback address; returns once the host assigned this client's id.</summary>
         public static NetworkManager StartClient(string address, int port)
         {

@@ -102,20 +102,7 @@ namespace FishNet.Managing
             return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
 
-        internal void Drain()
-        {
-            for (int count = Inbox.Count; count > 0 && Inbox.TryDequeue(out Packet packet); count--)
-            {
-                try
-                {
-                    Handle(packet);
-                }
-                catch (Exception e)
-                {
-                    Debug.LogException(e);
-                }
-            }
-        }
+        internal void Drain() => Codec.Drain(Inbox, Handle);
 
         internal void Shutdown()
         {

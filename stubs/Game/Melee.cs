@@ -25,7 +25,6 @@ public partial class Melee
     private Vector3 _foundPoint;
 
     public float Range => _range;
-    public bool IsAttacking => _attacking;
     // What the last swing did (for the host's swing command).
     public string LastSwing { get; internal set; } = "";
 

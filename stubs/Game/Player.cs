@@ -205,7 +205,6 @@ public class PlayerMovement : MonoBehaviour
     private Vector2 _moveInput;
     private bool _sprinting;
 
-    public float CurMoveSpeed => _curMoveSpeed;
 
     internal void Setup(Player player) => _player = player;
 

@@ -62,7 +62,6 @@ public class WeaponUI : MonoBehaviour
     private string _extraDescription = "";
     private TextMeshProUGUI _inspectText;
 
-    public Item InspectedItem => _inspectedItem;
     public string Text => _inspectText.text;
 
     internal void Setup(TextMeshProUGUI inspectText) => _inspectText = inspectText;

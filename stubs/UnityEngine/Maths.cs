@@ -232,30 +232,6 @@ public struct Quaternion : IEquatable<Quaternion>
     }
 
     /// <summary>Euler angles in degrees (0..360) in the order of <see cref="Euler(float,float,float)"/>.</summary>
-    public Vector3 eulerAngles
-    {
-        get
-        {
-            double qx = x, qy = y, qz = z, qw = w;
-            var m12 = 2 * (qy * qz - qw * qx);
-            double ex, ey, ez;
-            if (Math.Abs(m12) < 0.9999995)
-            {
-                ex = Math.Asin(-m12);
-                ey = Math.Atan2(2 * (qx * qz + qw * qy), 1 - 2 * (qx * qx + qy * qy));
-                ez = Math.Atan2(2 * (qx * qy + qw * qz), 1 - 2 * (qx * qx + qz * qz));
-            }
-            else
-            {
-                ex = m12 < 0 ? Math.PI / 2 : -Math.PI / 2;
-                ey = Math.Atan2(-2 * (qx * qz - qw * qy), 1 - 2 * (qy * qy + qz * qz));
-                ez = 0;
-            }
-
-            return new(Degrees360(ex), Degrees360(ey), Degrees360(ez));
-        }
-    }
-
     public static Quaternion operator *(Quaternion a, Quaternion b) => new(
         a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
         a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,

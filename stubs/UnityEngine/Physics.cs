@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: colliders, physics queries (OverlapSphere, Raycast against world AABBs), RaycastHit, Rigidbody and LayerMask, plain; only what the plug-ins and the other stand-ins call.
+// Stand-in for the Unity engine: colliders, physics queries (OverlapSphere, Raycast against world AABBs), RaycastHit and Rigidbody, plain; only what the plug-ins and the other stand-ins call.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -42,7 +42,6 @@ public static class Physics
     private static readonly List<Collider> s_colliders = new();
 
     /// <summary>Not applied by anything here; the game reads it for its own motion.</summary>
-    public static Vector3 gravity { get; set; } = new(0f, -9.81f, 0f);
 
     internal static void Register(Collider collider) => s_colliders.Add(collider);
 
@@ -187,21 +186,4 @@ public class Rigidbody : Component
         var falloff = explosionRadius > 0f ? 1f - distance / explosionRadius : 1f;
         AddForce(offset.normalized * (explosionForce * falloff));
     }
-}
-
-public struct LayerMask
-{
-    private static readonly string[] s_builtInNames = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI" };
-
-    public int value;
-
-    public static implicit operator int(LayerMask mask) => mask.value;
-    public static implicit operator LayerMask(int value) => new() { value = value };
-
-    /// <summary>Only the engine's built-in layer names are known here; -1 for others.</summary>
-    public static int NameToLayer(string layerName) =>
-        layerName is null ? -1 : Array.IndexOf(s_builtInNames, layerName);
-
-    public static int GetMask(params string[] layerNames) =>
-        layerNames.Select(NameToLayer).Where(layer => layer >= 0).Aggregate(0, (mask, layer) => mask | 1 << layer);
 }

@@ -19,8 +19,6 @@ namespace BepInEx.Logging
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
         public void LogDebug(object data) => Log("Debug", data);
-        public void LogMessage(object data) => Log("Message", data);
-        public void LogFatal(object data) => Log("Fatal", data);
 
         private void Log(string level, object data)
         {
