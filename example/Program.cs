@@ -122,6 +122,7 @@ public static class Program
         "inspect" => GameHost.Inspect(args.Length > 0 ? int.Parse(args[0], CultureInfo.InvariantCulture) : null),
         "hurt" => $"HP {GameHost.Hurt(GameHost.FindPlayer(string.Join(' ', args[..^1])), int.Parse(args[^1], CultureInfo.InvariantCulture))}",
         "die" => Die(args),
+        "turn" => Done(() => GameHost.Turn(F(args[0])), $"heading {args[0]}"),
         "walk" => GameHost.Walk() is var (walk, sprint) ? $"walk {walk:0.00} m/s, sprint {sprint:0.00} m/s" : null,
         "bite" => $"time under water {GameHost.Bite(F(args[0])):0.00} s",
         "hook" => Hooked(GameHost.Hook(args[0])),

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using StatusCore;
 using UpgradeCore;
@@ -45,7 +46,7 @@ public class ClientTests
     }
 
     [Fact]
-    public void SnapshotRecordsAndToggleRequestReachThePureClient()
+    public void SnapshotRecordsReachThePureClientAndItsToggleReachesTheHostsSave()
     {
         using var host = new HostProcess(activateProvider: true);
         try
@@ -58,9 +59,17 @@ public class ClientTests
             var record = Assert.Single(UpgradeApi.State.SaveGameSnapshot());
             Assert.Equal((bob.SteamID.ToString(), 2, true), (record.PlayerId, record.Stacks, record.Enabled));
 
-            UpgradeNetwork.RequestSetEnabled(UpgradeApi.Contexts.ActiveId, bob, target, Provider.ProviderPlugin.UpgradeId, false);
+            // The client's copy follows the server's answer, not its own request.
+            Assert.True(UpgradeApi.State.SetEnabled(target, Provider.ProviderPlugin.UpgradeId, false));
+            Assert.True(UpgradeApi.State.IsEnabled(target, Provider.ProviderPlugin.UpgradeId));
             host.Until(_ => !UpgradeApi.State.IsEnabled(target, Provider.ProviderPlugin.UpgradeId), "the server's answer");
-            Assert.False(Assert.Single(UpgradeApi.State.SaveGameSnapshot()).Enabled);
+
+            // The host's first save holds its own player's start grant and the client's toggle.
+            var save = host.Command("save").Single(line => line.StartsWith("saved "))["saved ".Length..];
+            var saved = UpgradeSidecarCodec.Deserialize(File.ReadAllText(Path.ChangeExtension(save, ".upgradecore.json"))).Upgrades
+                .ToDictionary(each => each.PlayerId, each => (each.Stacks, each.Enabled));
+            Assert.Equal((2, true), saved[Hosted.HostSteamId.ToString()]);
+            Assert.Equal((2, false), saved[bob.SteamID.ToString()]);
         }
         finally
         {

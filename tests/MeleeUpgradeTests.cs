@@ -19,16 +19,18 @@ public class MeleeUpgradeTests : IDisposable
     {
         var player = Exotic.Start();
         GameHost.FriendlyFire(true);
-        var other = Exotic.SpawnOther(new Vector3(0f, 0f, 5f));
+        var other = Exotic.SpawnOther(new Vector3(5f, 0f, 0f));
+        GameHost.Turn(90f);
         Exotic.Hold(player, "Knife", Exotics.Bleed, Exotics.CodLike);
         Assert.Equal("no swing of its own", GameHost.Swing());
         GameHost.Wait(0.3f);
         GameHost.Release();
-        Assert.True(player.Transform.position.z > 3f);
+        Assert.True(player.Transform.position.x > 3f);
         Assert.Equal(100 - 15, other.Vitals.HP);
         Assert.True(StatusApi.IsActive(other, Bleeding));
 
         GameHost.FriendlyFire(false);
+        GameHost.Turn(0f);
         Exotic.Hold(player, "Knuckles", Exotics.Cleave, Exotics.HeavyHitter, Exotics.OneTwo);
         var at = player.Transform.position;
         var fish = GameHost.Spawn("Pufferfish", at + new Vector3(0f, 1.2f, 1.2f));

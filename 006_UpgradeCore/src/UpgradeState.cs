@@ -55,6 +55,12 @@ public sealed class UpgradeState
 		{
 			var record = Record(contextId, target, upgradeId);
 			if (record is not { Stacks: > 0 } || record.Enabled == enabled) return false;
+			// A client asks the server; this copy follows the record the server sends back.
+			if (!UpgradeNetwork.IsServer)
+			{
+				UpgradeNetwork.RequestSetEnabled(contextId, Player.LocalPlayer, target, upgradeId, enabled);
+				return true;
+			}
 
 			record.Enabled = enabled;
 			EnabledChanged?.Invoke(target, value, enabled);

@@ -50,10 +50,10 @@ public partial class GameHost
         GameNet.SpawnServer();
         CreateUi();
         StartCombat();
-        var player = GameNet.SpawnPlayer(InstanceFinder.ClientManager.Connection, options.Name, options.SteamId);
+        // The save is chosen before the world's players start.
         if (!SaveManager.SelectServer(options.SaveName))
             SaveManager.CreateServer(options.SaveName);
-        return player;
+        return GameNet.SpawnPlayer(InstanceFinder.ClientManager.Connection, options.Name, options.SteamId);
     }
 
     // Joins a host over TCP (Address, Port): the HUD is made here, the world and the own player come from the host.
@@ -270,6 +270,9 @@ public partial class GameHost
 
     public static void FriendlyFire(bool on) => ServerSettings.UseFriendlyFire = on;
 
+    // Turns the local player (body and view) about the vertical axis to the heading: 0 faces +z, 90 faces +x.
+    public static void Turn(float degrees) => RequireLocalPlayer().Transform.rotation = Quaternion.Euler(0f, degrees, 0f);
+
     public static void OldModel(bool on) => RequireLocalPlayer().Body._isOldModel = on;
 
     // Server: writes the current save; returns its file path (null when none is selected).
@@ -284,8 +287,8 @@ public partial class GameHost
     // Server: creates and selects a new save.
     public static void New(string name) => SaveManager.CreateServer(name);
 
-    // Server: selects an existing save; false when there is none by that name.
-    public static bool Load(string name) => SaveManager.SelectServer(name);
+    // Server: selects an existing save; false when there is none by that name (the menu offers only saves that exist).
+    public static bool Load(string name) => File.Exists(SaveSystem.PathFor(name)) && SaveManager.SelectServer(name);
 
     // Server: deletes the current save; afterwards none is selected. Returns its name.
     public static string Delete()
