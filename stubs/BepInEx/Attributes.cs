@@ -37,12 +37,9 @@ namespace BepInEx
         public DependencyFlags Flags { get; }
     }
 
-    /// <summary>A loaded plug-in: its attribute and its instance.</summary>
+    /// <summary>A loaded plug-in: its instance.</summary>
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-
-        public override string ToString() => $"{Metadata.Name} {Metadata.Version}";
     }
 }

@@ -1,5 +1,4 @@
 // Stand-in for the plug-in loader: BaseUnityPlugin and Paths, plain; only what the plug-ins call.
-using System;
 using System.IO;
 using System.Reflection;
 using BepInEx.Configuration;
@@ -10,16 +9,8 @@ namespace BepInEx
 {
     public static class Paths
     {
-        private static string _configPath;
-
-        /// <summary>Folder of the plug-ins' .cfg files: env BEPINEX_CONFIG_PATH, else ./BepInEx/config; settable.</summary>
-        public static string ConfigPath
-        {
-            get => _configPath ??= Environment.GetEnvironmentVariable("BEPINEX_CONFIG_PATH") is { Length: > 0 } path
-                ? path
-                : Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
-            set => _configPath = value;
-        }
+        /// <summary>Folder of the plug-ins' .cfg files; the start sets it.</summary>
+        public static string ConfigPath { get; set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -27,9 +18,8 @@ namespace BepInEx
         /// <summary>Sets Logger, Config and Info from the type's BepInPlugin before Awake runs.</summary>
         protected BaseUnityPlugin()
         {
-            BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>(false)
-                ?? new BepInPlugin(GetType().FullName, GetType().Name, "0.0.0");
-            Info = new PluginInfo { Metadata = metadata, Instance = this };
+            BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>(false);
+            Info = new PluginInfo { Instance = this };
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), true);
         }

@@ -26,9 +26,6 @@ namespace FishNet.Managing
         /// <summary>This process's own client connection (IsLocalClient true).</summary>
         public NetworkConnection Connection { get; internal set; }
 
-        /// <summary>Raised on the game thread (first frame after start) once this client is connected.</summary>
-        public event Action Connected;
-
         public void RegisterBroadcast<T>(Action<T, Channel> handler) where T : struct, IBroadcast
         {
             Handlers<T>().Handlers.Add(handler);
@@ -87,7 +84,6 @@ namespace FishNet.Managing
             if (Connection != null)
             {
                 Connection.IsValid = false;
-                Connection.IsAuthenticated = false;
             }
         }
 
@@ -95,9 +91,6 @@ namespace FishNet.Managing
         {
             switch (packet.Kind)
             {
-                case PacketKind.Connected:
-                    Connected?.Invoke();
-                    break;
                 case PacketKind.Disconnected:
                     Shutdown();
                     break;

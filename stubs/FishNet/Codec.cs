@@ -71,7 +71,7 @@ namespace FishNet.Managing
 
     internal sealed class ServerHandlerSet<T> : HandlerSet
     {
-        public readonly List<(Action<NetworkConnection, T, Channel> Handler, bool RequireAuthentication)> Handlers = new();
+        public readonly List<Action<NetworkConnection, T, Channel>> Handlers = new();
 
         public override void Deliver(NetworkConnection from, byte[] payload, Channel channel)
         {
@@ -80,12 +80,9 @@ namespace FishNet.Managing
                 return;
             }
             T message = Codec.Read<T>(payload);
-            foreach (var (handler, requireAuthentication) in Handlers.ToArray())
+            foreach (Action<NetworkConnection, T, Channel> handler in Handlers.ToArray())
             {
-                if (!requireAuthentication || from.IsAuthenticated)
-                {
-                    Call(() => handler(from, message, channel));
-                }
+                Call(() => handler(from, message, channel));
             }
         }
     }

@@ -11,12 +11,9 @@ namespace FishNet
         /// <summary>Null on a pure client or when nothing runs.</summary>
         public static ServerManager ServerManager => NetworkManager != null ? NetworkManager.ServerManager : null;
 
-        /// <summary>Null on a server-only peer or when nothing runs.</summary>
+        /// <summary>Null when nothing runs.</summary>
         public static ClientManager ClientManager => NetworkManager != null ? NetworkManager.ClientManager : null;
 
         public static bool IsServerStarted => ServerManager != null && ServerManager.Started;
-
-        public static bool IsClientStarted => ClientManager != null && ClientManager.Started;
-
     }
 }

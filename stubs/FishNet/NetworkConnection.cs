@@ -5,25 +5,23 @@ namespace FishNet.Connection
     public class NetworkConnection
     {
         /// <summary>The owner of objects that nobody owns: ClientId -1, not valid.</summary>
-        public static readonly NetworkConnection Empty = new NetworkConnection(-1, false) { IsValid = false, IsAuthenticated = false };
+        public static readonly NetworkConnection Empty = new NetworkConnection(-1, false) { IsValid = false };
 
         public NetworkConnection(int clientId, bool isLocalClient)
         {
             ClientId = clientId;
             IsLocalClient = isLocalClient;
             IsValid = true;
-            IsAuthenticated = true;
         }
 
         public int ClientId { get; }
         public bool IsValid { get; internal set; }
-        public bool IsAuthenticated { get; internal set; }
+        /// <summary>Every connection here is authenticated while it is valid.</summary>
+        public bool IsAuthenticated => IsValid;
         /// <summary>True for the connection of this process's own client.</summary>
         public bool IsLocalClient { get; }
 
         /// <summary>The TCP link of a remote client (server side), null otherwise.</summary>
         internal Managing.Transport.Link Link { get; set; }
-
-        public override string ToString() => $"Connection {ClientId}" + (IsLocalClient ? " (local)" : string.Empty);
     }
 }

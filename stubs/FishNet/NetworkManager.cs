@@ -1,4 +1,4 @@
-// Stand-in for the networking library: NetworkManager (starting host, server or client; draining queues each frame), plain; only what the plug-ins call.
+// Stand-in for the networking library: NetworkManager (starting host or client; draining queues each frame), plain; only what the plug-ins call.
 using System;
 using System.Net;
 using System.Net.Sockets;
@@ -17,13 +17,12 @@ namespace FishNet.Managing
         /// <summary>Null on a pure client.</summary>
         public ServerManager ServerManager { get; private set; }
 
-        /// <summary>Null on a server-only peer.</summary>
         public ClientManager ClientManager { get; private set; }
 
         /// <summary>Server plus a local client (ClientId 0) in this process.</summary>
         public static NetworkManager StartHost()
         {
-            NetworkManager manager = Create("NetworkManager (host)", true, true);
+            NetworkManager manager = Create("NetworkManager (host)", true);
             var local = new NetworkConnection(0, true);
             manager.ServerManager.Clients[0] = local;
             manager.StartLocalClient(local, null);
@@ -48,7 +47,7 @@ namespace FishNet.Managing
                 throw new InvalidOperationException("The host did not send a handshake.");
             }
             int clientId = new Reader(packet.Payload).ReadInt32();
-            NetworkManager manager = Create("NetworkManager (client)", false, true);
+            NetworkManager manager = Create("NetworkManager (client)", false);
             manager.StartLocalClient(new NetworkConnection(clientId, true), link);
             return manager;
         }
@@ -76,7 +75,7 @@ namespace FishNet.Managing
             return ServerManager.Listen(port);
         }
 
-        private static NetworkManager Create(string name, bool server, bool client)
+        private static NetworkManager Create(string name, bool server)
         {
             Stop();
             var gameObject = new GameObject(name);
@@ -87,11 +86,8 @@ namespace FishNet.Managing
                 manager.ServerManager.NetworkManager = manager;
                 manager.ServerManager.Started = true;
             }
-            if (client)
-            {
-                manager.ClientManager = gameObject.AddComponent<ClientManager>();
-                manager.ClientManager.NetworkManager = manager;
-            }
+            manager.ClientManager = gameObject.AddComponent<ClientManager>();
+            manager.ClientManager.NetworkManager = manager;
             Current = manager;
             return manager;
         }
@@ -101,7 +97,6 @@ namespace FishNet.Managing
             ClientManager.Connection = connection;
             ClientManager.Link = link;
             ClientManager.Started = true;
-            ClientManager.Inbox.Enqueue(new Packet(PacketKind.Connected, connection, null, Channel.Reliable, null));
             link?.StartReading(connection, ClientManager.Inbox);
         }
 

@@ -56,13 +56,6 @@ namespace FishNet.Serializing
             _writer.Write(value);
         }
 
-        /// <summary>The underlying buffer; valid up to Length.</summary>
-        public byte[] GetBuffer()
-        {
-            _writer.Flush();
-            return _stream.GetBuffer();
-        }
-
         public byte[] ToArray()
         {
             _writer.Flush();

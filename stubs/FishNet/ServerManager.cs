@@ -30,21 +30,18 @@ namespace FishNet.Managing
         /// <summary>Connected clients by ClientId (the host's own client is 0).</summary>
         public Dictionary<int, NetworkConnection> Clients { get; } = new Dictionary<int, NetworkConnection>();
 
-        /// <summary>Raised on the game thread when a remote (TCP) client has connected.</summary>
-        public event Action<NetworkConnection> ClientConnected;
-
         /// <summary>Raised on the game thread when a remote (TCP) client has disconnected.</summary>
         public event Action<NetworkConnection> ClientDisconnected;
 
         public void RegisterBroadcast<T>(Action<NetworkConnection, T, Channel> handler, bool requireAuthentication = true)
             where T : struct, IBroadcast
         {
-            Handlers<T>().Handlers.Add((handler, requireAuthentication));
+            Handlers<T>().Handlers.Add(handler);
         }
 
         public void UnregisterBroadcast<T>(Action<NetworkConnection, T, Channel> handler) where T : struct, IBroadcast
         {
-            Handlers<T>().Handlers.RemoveAll(entry => entry.Handler == handler);
+            Handlers<T>().Handlers.Remove(handler);
         }
 
         /// <summary>Sends a message to one client.</summary>
@@ -52,7 +49,7 @@ namespace FishNet.Managing
             where T : struct, IBroadcast
         {
             byte[] payload = Codec.Write(message);
-            Send(conn, Codec.Name<T>(), payload, requireAuthentication, channel);
+            Send(conn, Codec.Name<T>(), payload, channel);
         }
 
         /// <summary>Sends a message to every client.</summary>
@@ -62,7 +59,7 @@ namespace FishNet.Managing
             byte[] payload = Codec.Write(message);
             foreach (NetworkConnection conn in new List<NetworkConnection>(Clients.Values))
             {
-                Send(conn, Codec.Name<T>(), payload, requireAuthentication, channel);
+                Send(conn, Codec.Name<T>(), payload, channel);
             }
         }
 
@@ -80,7 +77,6 @@ namespace FishNet.Managing
             nb.Owner = owner ?? NetworkConnection.Empty;
             nb.IsDeinitializing = false;
             nb.IsServerInitialized = true;
-            nb.OnStartServer();
         }
 
         /// <summary>Marks the object deinitializing, stops it on this peer's client (if started there) and on the server.</summary>
@@ -112,7 +108,6 @@ namespace FishNet.Managing
             {
                 conn.Link?.Close();
                 conn.IsValid = false;
-                conn.IsAuthenticated = false;
             }
             Clients.Clear();
         }
@@ -147,11 +142,10 @@ namespace FishNet.Managing
             {
                 case PacketKind.Connected:
                     Clients[conn.ClientId] = conn;
-                    ClientConnected?.Invoke(conn);
                     break;
                 case PacketKind.Disconnected:
+                    conn.Link?.Close();
                     conn.IsValid = false;
-                    conn.IsAuthenticated = false;
                     if (Clients.Remove(conn.ClientId))
                     {
                         ClientDisconnected?.Invoke(conn);
@@ -166,9 +160,9 @@ namespace FishNet.Managing
             }
         }
 
-        private void Send(NetworkConnection conn, string typeName, byte[] payload, bool requireAuthentication, Channel channel)
+        private void Send(NetworkConnection conn, string typeName, byte[] payload, Channel channel)
         {
-            if (!Started || conn == null || !conn.IsValid || (requireAuthentication && !conn.IsAuthenticated))
+            if (!Started || conn == null || !conn.IsValid)
             {
                 return;
             }

@@ -20,31 +20,22 @@ public class InputAction
 
     public bool IsPressed() => Math.Abs(m_value) >= 0.5f;
 
-    public T ReadValue<T>() where T : struct => Convert<T>(m_value);
-
-    public override string ToString() => name;
-
     internal static T Convert<T>(float value) where T : struct
     {
         if (typeof(T) == typeof(float))
             return (T)(object)value;
-        if (typeof(T) == typeof(bool))
-            return (T)(object)(Math.Abs(value) >= 0.5f);
         throw new InvalidOperationException($"This stand-in's actions hold a float, not {typeof(T).Name}.");
     }
 
-    /// <summary>What an input callback receives; the host builds it with the action and its value.</summary>
+    /// <summary>What an input callback receives; the host builds it with the action and its value (only the value is kept).</summary>
     public readonly struct CallbackContext
     {
         private readonly float m_value;
 
         public CallbackContext(InputAction action, float value)
         {
-            this.action = action;
             m_value = value;
         }
-
-        public InputAction action { get; }
 
         public T ReadValue<T>() where T : struct => Convert<T>(m_value);
     }

@@ -10,12 +10,9 @@ public static class Time
     public static float time { get; internal set; }
     public static float deltaTime { get; internal set; }
     public static float fixedDeltaTime { get; set; } = 0.02f;
-    public static float fixedTime { get; internal set; }
-    public static float unscaledTime { get; internal set; }
-    public static int frameCount { get; internal set; }
 }
 
-/// <summary>The host's frame loop: each Frame runs Start, FixedUpdate steps, Update and LateUpdate.</summary>
+/// <summary>The host's frame loop: each Frame runs FixedUpdate steps, Update and LateUpdate.</summary>
 public static class EngineLoop
 {
     private static readonly List<MonoBehaviour> s_behaviours = new();
@@ -25,44 +22,42 @@ public static class EngineLoop
     internal static void Register(MonoBehaviour behaviour) => s_behaviours.Add(behaviour);
 
     /// <summary>
-    /// Advances Time.time by deltaTime; runs Start on behaviours that have not started, FixedUpdate once
-    /// per Time.fixedDeltaTime that has passed, then Update and LateUpdate, each on live, enabled
-    /// behaviours whose GameObject is active in the hierarchy.
+    /// Advances Time.time by deltaTime; runs FixedUpdate once per Time.fixedDeltaTime that has passed,
+    /// then Update and LateUpdate, each on live, enabled behaviours whose GameObject is active in the
+    /// hierarchy. A behaviour gets FixedUpdate and LateUpdate only once the loop has found it runnable
+    /// at the start of a frame or at its turn for Update.
     /// </summary>
     public static void Frame(float deltaTime = 1f / 60f)
     {
-        Time.frameCount++;
         s_time += deltaTime;
 
         foreach (var behaviour in Snapshot())
-            StartIfNeeded(behaviour);
+            Join(behaviour);
 
         while (s_fixedTime + Time.fixedDeltaTime <= s_time + 1e-7)
         {
             s_fixedTime += Time.fixedDeltaTime;
-            Time.fixedTime = (float)s_fixedTime;
             Time.time = (float)s_fixedTime;
             Time.deltaTime = Time.fixedDeltaTime;
             foreach (var behaviour in Snapshot())
             {
-                if (behaviour.Runnable && behaviour.m_started)
+                if (behaviour.Runnable && behaviour.m_joined)
                     behaviour.Call("FixedUpdate");
             }
         }
 
         Time.time = (float)s_time;
-        Time.unscaledTime = (float)s_time;
         Time.deltaTime = deltaTime;
         foreach (var behaviour in Snapshot())
         {
-            StartIfNeeded(behaviour);
+            Join(behaviour);
             if (behaviour.Runnable)
                 behaviour.Call("Update");
         }
 
         foreach (var behaviour in Snapshot())
         {
-            if (behaviour.Runnable && behaviour.m_started)
+            if (behaviour.Runnable && behaviour.m_joined)
                 behaviour.Call("LateUpdate");
         }
     }
@@ -75,12 +70,10 @@ public static class EngineLoop
             Frame((float)Math.Min(deltaTime, end - s_time));
     }
 
-    private static void StartIfNeeded(MonoBehaviour behaviour)
+    private static void Join(MonoBehaviour behaviour)
     {
-        if (!behaviour.Runnable || behaviour.m_started)
-            return;
-        behaviour.m_started = true;
-        behaviour.Call("Start");
+        if (behaviour.Runnable)
+            behaviour.m_joined = true;
     }
 
     private static MonoBehaviour[] Snapshot()
@@ -90,11 +83,10 @@ public static class EngineLoop
     }
 }
 
-/// <summary>Prints to stdout: plain for Log, with a [Warning]/[Error]/[Exception] prefix otherwise.</summary>
+/// <summary>Prints to stdout: plain for Log, with an [Error]/[Exception] prefix otherwise.</summary>
 public static class Debug
 {
     public static void Log(object message) => Write(string.Empty, message);
-    public static void LogWarning(object message) => Write("[Warning] ", message);
     public static void LogError(object message) => Write("[Error] ", message);
 
     public static void LogException(Exception exception) => LogException(exception, null);

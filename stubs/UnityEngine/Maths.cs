@@ -12,8 +12,6 @@ public static class Mathf
     public const float Rad2Deg = 180f / MathF.PI;
 
     public static float Abs(float value) => Math.Abs(value);
-    public static int Abs(int value) => Math.Abs(value);
-    public static float Min(float a, float b) => a < b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
     public static int Max(int a, int b) => a > b ? a : b;
@@ -22,19 +20,13 @@ public static class Mathf
     public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
     public static float Clamp01(float value) => Clamp(value, 0f, 1f);
 
-    public static float Sqrt(float value) => MathF.Sqrt(value);
-    public static float Sin(float radians) => MathF.Sin(radians);
     public static float Cos(float radians) => MathF.Cos(radians);
-    public static float Sign(float value) => value >= 0f ? 1f : -1f;
 
     /// <summary>Rounds half to even, like the engine.</summary>
     public static float Round(float value) => MathF.Round(value);
     public static int RoundToInt(float value) => (int)MathF.Round(value);
 
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-
-    public static float MoveTowards(float current, float target, float maxDelta) =>
-        Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
 
     public static bool Approximately(float a, float b) =>
         Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), Epsilon * 8f);
@@ -69,18 +61,10 @@ public struct Vector2 : IEquatable<Vector2>
     }
 
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
-    public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-    public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
     public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => new(a.x * d, a.y * d);
     public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
 
-    /// <summary>Approximate, like the engine: the squared length of the difference is below 1e-10.</summary>
-    public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-5f * 1e-5f;
-    public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-
     public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
-    public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0f);
 
     public bool Equals(Vector2 other) => x.Equals(other.x) && y.Equals(other.y);
     public override bool Equals(object other) => other is Vector2 v && Equals(v);
@@ -104,11 +88,9 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 zero => new(0f, 0f, 0f);
     public static Vector3 one => new(1f, 1f, 1f);
     public static Vector3 up => new(0f, 1f, 0f);
-    public static Vector3 down => new(0f, -1f, 0f);
     public static Vector3 left => new(-1f, 0f, 0f);
     public static Vector3 right => new(1f, 0f, 0f);
     public static Vector3 forward => new(0f, 0f, 1f);
-    public static Vector3 back => new(0f, 0f, -1f);
 
     public float sqrMagnitude => x * x + y * y + z * z;
     public float magnitude => MathF.Sqrt(sqrMagnitude);
@@ -131,30 +113,23 @@ public struct Vector3 : IEquatable<Vector3>
     public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
     public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
 
-    public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
-    {
-        var delta = target - current;
-        var distance = delta.magnitude;
-        return distance <= maxDistanceDelta || distance == 0f ? target : current + delta / distance * maxDistanceDelta;
-    }
-
     public static Vector3 Reflect(Vector3 inDirection, Vector3 inNormal) =>
         inDirection - 2f * Dot(inNormal, inDirection) * inNormal;
 
     /// <summary>
-    /// Turns the direction of current towards target by at most maxRadiansDelta and moves its length
-    /// towards target's by at most maxMagnitudeDelta.
+    /// Turns the direction of current towards target's by at most maxRadiansDelta, keeping current's
+    /// length; current comes back as it is when either length is 1e-5 or less. Only rotates here:
+    /// maxMagnitudeDelta is not applied.
     /// </summary>
     public static Vector3 RotateTowards(Vector3 current, Vector3 target, float maxRadiansDelta, float maxMagnitudeDelta)
     {
-        var currentLength = current.magnitude;
+        var length = current.magnitude;
         var targetLength = target.magnitude;
-        if (currentLength <= 1e-5f || targetLength <= 1e-5f)
-            return MoveTowards(current, target, maxMagnitudeDelta);
+        if (length <= 1e-5f || targetLength <= 1e-5f)
+            return current;
 
-        var from = current / currentLength;
+        var from = current / length;
         var to = target / targetLength;
-        var length = Mathf.MoveTowards(currentLength, targetLength, maxMagnitudeDelta);
         var cos = Math.Clamp((double)Dot(from, to), -1d, 1d);
         var angle = Math.Acos(cos);
         if (angle <= maxRadiansDelta)
@@ -192,7 +167,7 @@ public struct Vector3 : IEquatable<Vector3>
         string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
 }
 
-public struct Quaternion : IEquatable<Quaternion>
+public struct Quaternion
 {
     public float x;
     public float y;
@@ -231,7 +206,6 @@ public struct Quaternion : IEquatable<Quaternion>
         return n <= 0f ? identity : new(-q.x / n, -q.y / n, -q.z / n, q.w / n);
     }
 
-    /// <summary>Euler angles in degrees (0..360) in the order of <see cref="Euler(float,float,float)"/>.</summary>
     public static Quaternion operator *(Quaternion a, Quaternion b) => new(
         a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
         a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,
@@ -245,14 +219,6 @@ public struct Quaternion : IEquatable<Quaternion>
         return v + q.w * t + Vector3.Cross(u, t);
     }
 
-    public bool Equals(Quaternion other) =>
-        x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
-    public override bool Equals(object other) => other is Quaternion q && Equals(q);
-    public override int GetHashCode() => HashCode.Combine(x, y, z, w);
-
-    public override string ToString() =>
-        string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
-
     private static Quaternion AxisRotation(float degrees, int axis)
     {
         var half = degrees * Math.PI / 360d;
@@ -264,13 +230,6 @@ public struct Quaternion : IEquatable<Quaternion>
             1 => new(0f, s, 0f, c),
             _ => new(0f, 0f, s, c)
         };
-    }
-
-    private static float Degrees360(double radians)
-    {
-        var degrees = (float)(radians * 180d / Math.PI);
-        degrees %= 360f;
-        return degrees < 0f ? degrees + 360f : degrees;
     }
 }
 
@@ -324,8 +283,6 @@ public struct Color32
         this.b = b;
         this.a = a;
     }
-
-    public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
 }
 
 public static class ColorUtility
@@ -354,9 +311,6 @@ public struct Rect
     }
 
     public Vector2 size => new(width, height);
-
-    public override string ToString() =>
-        string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
 }
 
 public struct Bounds
@@ -373,23 +327,16 @@ public struct Bounds
     public Vector3 extents => size * 0.5f;
     public Vector3 min => center - extents;
     public Vector3 max => center + extents;
-
-    public override string ToString() => $"Center: {center}, Extents: {extents}";
 }
 
-/// <summary>The engine's shared random generator; InitState reseeds it.</summary>
+/// <summary>The engine's shared random generator.</summary>
 public static class Random
 {
-    private static System.Random s_generator = new();
-
-    public static void InitState(int seed) => s_generator = new System.Random(seed);
+    private static readonly System.Random s_generator = new();
 
     /// <summary>A float from 0 to 1.</summary>
     public static float value => (float)s_generator.NextDouble();
 
     /// <summary>An int from min (inclusive) to max (exclusive); min when the range is empty.</summary>
     public static int Range(int min, int max) => max <= min ? min : s_generator.Next(min, max);
-
-    /// <summary>A float from min to max, both inclusive.</summary>
-    public static float Range(float min, float max) => min + (max - min) * value;
 }

@@ -6,25 +6,19 @@ using System.Linq;
 namespace UnityEngine;
 
 /// <summary>
-/// A box in world space: centre at transform.position + center, extent <see cref="size"/> (rotation and
-/// scale ignored). Queries see it while it is alive, enabled and its GameObject active in the hierarchy.
+/// A box in world space: centre at transform.position, extent <see cref="size"/> (rotation and scale
+/// ignored). Queries see it while it is alive and its GameObject active in the hierarchy.
 /// </summary>
 public class Collider : Component
 {
-    public bool enabled = true;
-    public Vector3 center;
     public Vector3 size = Vector3.one;
 
-    public Bounds bounds => new(transform.position + center, size);
+    public Bounds bounds => new(transform.position, size);
 
     internal override void OnAdded() => Physics.Register(this);
 }
 
 public class BoxCollider : Collider
-{
-}
-
-public class SphereCollider : Collider
 {
 }
 
@@ -40,8 +34,6 @@ public struct RaycastHit
 public static class Physics
 {
     private static readonly List<Collider> s_colliders = new();
-
-    /// <summary>Not applied by anything here; the game reads it for its own motion.</summary>
 
     internal static void Register(Collider collider) => s_colliders.Add(collider);
 
@@ -99,7 +91,7 @@ public static class Physics
     {
         s_colliders.RemoveAll(collider => !collider);
         return s_colliders.ToArray().Where(collider =>
-            collider.enabled && collider.gameObject.activeInHierarchy &&
+            collider.gameObject.activeInHierarchy &&
             (layerMask & (1 << collider.gameObject.layer)) != 0);
     }
 
@@ -152,29 +144,18 @@ public static class Physics
 public enum ForceMode
 {
     Force,
-    Acceleration,
-    Impulse,
-    VelocityChange
+    Impulse
 }
 
-/// <summary>Holds a velocity; forces change it (Force and Acceleration over one fixed step). Nothing integrates it here.</summary>
+/// <summary>Holds a velocity; forces change it (Force over one fixed step) as on a mass of 1. Nothing integrates it here.</summary>
 public class Rigidbody : Component
 {
     public Vector3 velocity;
-    public float mass = 1f;
 
     public Vector3 worldCenterOfMass => transform.position;
 
-    public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-    {
-        velocity += mode switch
-        {
-            ForceMode.Force => force * Time.fixedDeltaTime / mass,
-            ForceMode.Acceleration => force * Time.fixedDeltaTime,
-            ForceMode.Impulse => force / mass,
-            _ => force
-        };
-    }
+    public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) =>
+        velocity += mode == ForceMode.Impulse ? force : force * Time.fixedDeltaTime;
 
     /// <summary>Pushes away from the position, full force at the centre falling linearly to zero at the radius.</summary>
     public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius)

@@ -5,24 +5,18 @@ namespace UnityEngine
 {
     public enum TextureFormat
     {
-        RGB24 = 3,
-        RGBA32 = 4,
-        ARGB32 = 5
+        RGBA32 = 4
     }
 
     public enum TextureWrapMode
     {
         Repeat,
-        Clamp,
-        Mirror,
-        MirrorOnce
+        Clamp
     }
 
     public enum FilterMode
     {
-        Point,
-        Bilinear,
-        Trilinear
+        Bilinear
     }
 
     public class Texture2D : Object
@@ -31,13 +25,10 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            format = textureFormat;
         }
 
         public int width { get; internal set; }
         public int height { get; internal set; }
-        public TextureFormat format { get; }
-        public bool isReadable { get; internal set; } = true;
         public TextureWrapMode wrapMode { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     }
@@ -63,7 +54,6 @@ namespace UnityEngine
                 return false;
             tex.width = width;
             tex.height = height;
-            tex.isReadable = !markNonReadable;
             return true;
         }
 
@@ -71,63 +61,30 @@ namespace UnityEngine
             data[offset] << 24 | data[offset + 1] << 16 | data[offset + 2] << 8 | data[offset + 3];
     }
 
+    /// <summary>Holds nothing of its texture here; only its name and lifetime are used.</summary>
     public sealed class Sprite : Object
     {
-        private Sprite(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
+        private Sprite()
         {
-            this.texture = texture;
-            this.rect = rect;
-            this.pivot = pivot;
-            this.pixelsPerUnit = pixelsPerUnit;
         }
 
-        public Texture2D texture { get; }
-        public Rect rect { get; }
-        /// <summary>In pixels, like the engine (the normalized pivot times the rect size).</summary>
-        public Vector2 pivot { get; }
-        public float pixelsPerUnit { get; }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new(texture, rect, new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new();
     }
 
     public class Material : Object
     {
     }
 
-    /// <summary>Not a Behaviour in the engine either, but it can be switched off.</summary>
+    /// <summary>Not a Behaviour in the engine either.</summary>
     public class Renderer : Component
     {
         [SerializeField] private Material[] m_sharedMaterials = Array.Empty<Material>();
-
-        public bool enabled = true;
 
         /// <summary>Copies on get and set, like the engine.</summary>
         public Material[] sharedMaterials
         {
             get => (Material[])m_sharedMaterials.Clone();
             set => m_sharedMaterials = value is null ? Array.Empty<Material>() : (Material[])value.Clone();
-        }
-
-        public Material sharedMaterial
-        {
-            get => m_sharedMaterials.Length > 0 ? m_sharedMaterials[0] : null;
-            set => SetFirst(value);
-        }
-
-        /// <summary>Plain here: the first shared material (no per-renderer copy).</summary>
-        public Material material
-        {
-            get => sharedMaterial;
-            set => SetFirst(value);
-        }
-
-        private void SetFirst(Material value)
-        {
-            if (m_sharedMaterials.Length == 0)
-                m_sharedMaterials = new[] { value };
-            else
-                m_sharedMaterials[0] = value;
         }
     }
 

@@ -21,10 +21,6 @@ namespace FishNet.Object
 
         public bool IsDeinitializing { get; internal set; }
 
-        public virtual void OnStartServer()
-        {
-        }
-
         public virtual void OnStartClient()
         {
         }
