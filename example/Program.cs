@@ -21,7 +21,7 @@ public static class Program
     {
         if (args.Length == 0 || args[0] is not ("host" or "client"))
         {
-            Console.Error.WriteLine("usage: Example host|client [--port N] [--data DIR] [--name NAME] [--steam ID] [--plugins DIR]");
+            Console.Error.WriteLine("usage: Example host|client [--port N] [--data DIR] [--name NAME] [--steam ID]");
             return 2;
         }
         var host = args[0] == "host";
@@ -29,7 +29,6 @@ public static class Program
         {
             Port = 7777, DataDir = "data", Name = host ? "Host" : "Client", SteamId = host ? 76561190000000001UL : 76561190000000002UL
         };
-        var plugins = AppContext.BaseDirectory;
         for (var i = 1; i + 1 < args.Length; i += 2)
         {
             switch (args[i])
@@ -38,12 +37,11 @@ public static class Program
                 case "--data": options.DataDir = args[i + 1]; break;
                 case "--name": options.Name = args[i + 1]; break;
                 case "--steam": options.SteamId = ulong.Parse(args[i + 1], CultureInfo.InvariantCulture); break;
-                case "--plugins": plugins = args[i + 1]; break;
                 default: Console.Error.WriteLine($"unknown option {args[i]}"); return 2;
             }
         }
         Paths.ConfigPath = Path.Combine(options.DataDir, "config");
-        Chainloader.Start(plugins);
+        Chainloader.Start(AppContext.BaseDirectory);
         if (host)
         {
             GameHost.StartHost(options);
@@ -116,11 +114,11 @@ public static class Program
         "hud" => Hud(),
         "spawn" => Describe(GameHost.Spawn(args[0], new Vector3(F(args[1]), F(args[2]), F(args[3])),
             args.Length > 4 ? F(args[4]) : 0f, args.Contains("drip"))),
-        "give" => Describe(PlayerAndRest(args, out var item) is var player ? GameHost.Give(player, item) : null),
+        "give" => Describe(GameHost.Give(PlayerAndRest(args, out var item), item)),
         "hold" => Describe(GameHost.Hold(string.Join(' ', args))),
         "eat" => Eat(args),
         "inspect" => GameHost.Inspect(args.Length > 0 ? int.Parse(args[0], CultureInfo.InvariantCulture) : null),
-        "hurt" => $"HP {GameHost.Hurt(GameHost.FindPlayer(string.Join(' ', args[..^1])), int.Parse(args[^1], CultureInfo.InvariantCulture))}",
+        "hurt" => $"HP {GameHost.Hurt(Named(string.Join(' ', args[..^1])), int.Parse(args[^1], CultureInfo.InvariantCulture))}",
         "die" => Die(args),
         "turn" => Done(() => GameHost.Turn(F(args[0])), $"heading {args[0]}"),
         "walk" => GameHost.Walk() is var (walk, sprint) ? $"walk {walk:0.00} m/s, sprint {sprint:0.00} m/s" : null,
@@ -179,17 +177,24 @@ public static class Program
 
     private static string Die(string[] args)
     {
-        var player = GameHost.FindPlayer(string.Join(' ', args));
+        var player = Named(string.Join(' ', args));
         GameHost.Die(player);
         return $"{player.SteamName} died";
     }
 
+    // A lone number is the winning slot; a player comes first.
     private static string Roll(string[] args)
     {
-        var player = args.Length > 0 ? GameHost.FindPlayer(args[0]) : null;
-        var winner = args.Length > 1 ? int.Parse(args[1], CultureInfo.InvariantCulture)
-            : args.Length == 1 && !player ? int.Parse(args[0], CultureInfo.InvariantCulture) : -1;
-        return $"winning slot {GameHost.Roll(player ? player : null, winner)}";
+        var named = args.Length > 1 || args.Length == 1 && !int.TryParse(args[0], out _);
+        var winner = args.Length > (named ? 1 : 0) ? int.Parse(args[^1], CultureInfo.InvariantCulture) : -1;
+        return $"winning slot {GameHost.Roll(named ? Named(args[0]) : null, winner)}";
+    }
+
+    // The player by name, SteamID or ObjectId (none given: the local player); an unknown one is an error.
+    private static Player Named(string key)
+    {
+        var player = GameHost.FindPlayer(key);
+        return player ? player : throw new ArgumentException($"no player {key}");
     }
 
     private static string Describe(Item item) =>

@@ -67,7 +67,7 @@ public partial class GameHost
 
         var dynamite = new GameObject("Dynamite");
         dynamite.SetActive(false);
-        dynamite.AddComponent<Explosive>().Setup(new ExplosionInfo { Name = "Dynamite", Radius = 5f, Force = 800f, Damage = 50 });
+        dynamite.AddComponent<Explosive>().Setup(new ExplosionInfo { Name = "Dynamite" });
         Owned.Add(dynamite);
 
         var wall = new GameObject("Wall") { layer = GameInfo.LevelLayerIndex, tag = "Level" };

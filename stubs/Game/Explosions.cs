@@ -1,13 +1,10 @@
 // Stand-in for the game: explosives and their effects, damage numbers and particles (printed), plain; only what the plug-ins and the start call.
 using UnityEngine;
 
-// How an explosive blows up: its name, radius, force and damage.
+// How an explosive blows up (its effect's name).
 public class ExplosionInfo
 {
     public string Name;
-    public float Radius;
-    public float Force;
-    public int Damage;
 }
 
 public class Explosive : MonoBehaviour

@@ -27,11 +27,9 @@ public partial class GameHost
     private static readonly List<GameObject> Owned = new();
     private static readonly Dictionary<Player, Bait> Baits = new();
 
-    public static GameOptions Options { get; private set; }
     // The TCP port a host listens on (0 when not listening).
     public static int ListenPort { get; private set; }
     public static bool IsRunning { get; private set; }
-    public static GameObject Hud { get; private set; }
     public static VitalsUI VitalsUI { get; private set; }
     public static WeaponUI WeaponUI { get; private set; }
 
@@ -108,15 +106,12 @@ public partial class GameHost
         Player.LocalPlayer = null;
         Server.Instance = null;
         SaveManager.CurServerSave = null;
-        Hud = null;
         VitalsUI = null;
         WeaponUI = null;
     }
 
     // Runs frames for the given game time (60 frames a second).
     public static void Wait(float seconds) => EngineLoop.Run(seconds);
-
-    public static Player LocalPlayer => Player.LocalPlayer;
 
     // A player by name, SteamID or ObjectId; null or empty gives the local player.
     public static Player FindPlayer(string key)
@@ -270,8 +265,12 @@ public partial class GameHost
 
     public static void FriendlyFire(bool on) => ServerSettings.UseFriendlyFire = on;
 
-    // Turns the local player (body and view) about the vertical axis to the heading: 0 faces +z, 90 faces +x.
-    public static void Turn(float degrees) => RequireLocalPlayer().Transform.rotation = Quaternion.Euler(0f, degrees, 0f);
+    // Turns the local player (body, view and walking heading) about the vertical axis to the heading: 0 faces +z, 90 faces +x.
+    public static void Turn(float degrees)
+    {
+        var player = RequireLocalPlayer();
+        player.Transform.rotation = player.CurPlayerRot = Quaternion.Euler(0f, degrees, 0f);
+    }
 
     public static void OldModel(bool on) => RequireLocalPlayer().Body._isOldModel = on;
 
@@ -302,7 +301,6 @@ public partial class GameHost
     private static void Begin(GameOptions options)
     {
         Stop();
-        Options = options;
         ListenPort = 0;
         IsRunning = true;
         SaveSystem.SetFolder(Path.Combine(options.DataDir, "saves"));
@@ -315,12 +313,12 @@ public partial class GameHost
     // The HUD: vitals (poison at x 0 and fire at x 80, 64x64, built inactive, fields set, then woken) and the weapon UI.
     private static void CreateUi()
     {
-        Hud = new GameObject("HUD", typeof(RectTransform));
-        Hud.AddComponent<Canvas>();
-        Owned.Add(Hud);
+        var hud = new GameObject("HUD", typeof(RectTransform));
+        hud.AddComponent<Canvas>();
+        Owned.Add(hud);
 
         var vitalsObject = new GameObject("VitalsUI", typeof(RectTransform));
-        vitalsObject.transform.SetParent(Hud.transform, false);
+        vitalsObject.transform.SetParent(hud.transform, false);
         vitalsObject.SetActive(false);
         var vitals = vitalsObject.AddComponent<VitalsUI>();
         var indicators = new GameObject("Indicators", typeof(RectTransform));
@@ -332,7 +330,7 @@ public partial class GameHost
         VitalsUI = vitals;
 
         var weaponObject = new GameObject("WeaponUI", typeof(RectTransform));
-        weaponObject.transform.SetParent(Hud.transform, false);
+        weaponObject.transform.SetParent(hud.transform, false);
         var text = new GameObject("InspectText", typeof(RectTransform));
         text.transform.SetParent(weaponObject.transform, false);
         WeaponUI = weaponObject.AddComponent<WeaponUI>();
@@ -369,7 +367,6 @@ public partial class GameHost
         rod.Holder = player;
         bait = (Bait)GameNet.BuildItem(GameInfo.FindModel("Bait"), player.Transform.position + player.CurPlayerRot * new Vector3(0f, -2f, 6f));
         bait.FishingRod = rod;
-        rod.Bait = bait;
         Baits[player] = bait;
         return bait;
     }

@@ -53,8 +53,8 @@ public partial class GameInfo
     // A fish species model by name; a name not in the catalog becomes a new species.
     public static Creature CreatureModel(string species)
     {
-        if (FindModel(species) is Creature known)
-            return known;
+        if (FindModel(species) is { } known)
+            return known as Creature ?? throw new ArgumentException($"{species} is no fish.");
         byte id = 20;
         while (Models.ContainsKey(id))
             id++;

@@ -27,13 +27,8 @@ internal static class GameNet
     private const byte KindPlayer = 1;
     private const byte KindItem = 2;
 
-    private static bool _serializersSet;
-
     internal static void SetSerializers()
     {
-        if (_serializersSet)
-            return;
-        _serializersSet = true;
         GenericWriter<JoinBroadcast>.SetWrite((w, m) => { w.WriteString(m.Name); w.WriteUInt64(m.SteamId); });
         GenericReader<JoinBroadcast>.SetRead(r => new JoinBroadcast(r.ReadStringAllocated(), r.ReadUInt64()));
         GenericWriter<SpawnBroadcast>.SetWrite((w, m) =>
@@ -136,14 +131,10 @@ internal static class GameNet
     internal static Item BuildItem(Item model, Vector3 position)
     {
         var copy = Object.Instantiate(model.gameObject);
-        copy.name = model.gameObject.name + "(Clone)";
-        copy.transform.SetParent(null, true);
         copy.transform.position = position;
         copy.SetActive(true);
         var item = copy.GetComponent<Item>();
-        item.Rig = copy.GetComponent<Rigidbody>();
         item.RigidbodySync = new RigidbodySync { Item = item };
-        item.Holder = null;
         if (item is Creature creature)
             creature._syncedRandomWeight = new SyncVar<float>(CreatureUtils.MeanWeight);
         return item;

@@ -81,7 +81,6 @@ public partial class RigidbodySync
 
 public class FishingRod : Item
 {
-    public Bait Bait;
 }
 
 public class Bait : Item

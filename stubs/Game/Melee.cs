@@ -15,16 +15,13 @@ public partial class Melee
 {
     [SerializeField] private float _range;
     [SerializeField] private float _cooldown = 0.4f;
-    [SerializeField] private Sharpness[] _sharpness = { new Sharpness { Damage = 10, Knockback = 2f } };
-    [SerializeField] private int _curSharpness;
+    [SerializeField] private Sharpness _sharpness = new Sharpness { Damage = 10, Knockback = 2f };
     private Transform[] _curTarget = new Transform[2];
     private Vector3[] _targetHitPoint = new Vector3[2];
     private float _lastAttackTime = float.NegativeInfinity;
     private int _nextSide;
-    private bool _attacking;
     private Vector3 _foundPoint;
 
-    public float Range => _range;
     // What the last swing did (for the host's swing command).
     public string LastSwing { get; internal set; } = "";
 
@@ -32,15 +29,14 @@ public partial class Melee
     {
         _range = range;
         _cooldown = cooldown;
-        _sharpness = new[] { sharpness };
-        _curSharpness = 0;
+        _sharpness = sharpness;
     }
 
-    public Sharpness GetCurSharpness() => _sharpness[Mathf.Clamp(_curSharpness, 0, _sharpness.Length - 1)];
+    public Sharpness GetCurSharpness() => _sharpness;
 
-    internal void PressPrimary() => PrimaryInput(new InputAction.CallbackContext(GameInfo.Input ? GameInfo.Input.actions["PlayerPrimary"] : null, 1f));
+    internal void PressPrimary() => PrimaryInput(new InputAction.CallbackContext(GameInfo.Input.actions["PlayerPrimary"], 1f));
 
-    internal void ReleasePrimary() => PrimaryInputCancel(new InputAction.CallbackContext(GameInfo.Input ? GameInfo.Input.actions["PlayerPrimary"] : null, 0f));
+    internal void ReleasePrimary() => PrimaryInputCancel(new InputAction.CallbackContext(GameInfo.Input.actions["PlayerPrimary"], 0f));
 
     // Primary input: a swing at the nearest target in front (knuckles alternate sides).
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -51,7 +47,6 @@ public partial class Melee
             LastSwing = "not ready";
             return;
         }
-        _attacking = true;
         var target = FindAttackTarget(false);
         if (!target)
         {
@@ -69,7 +64,6 @@ public partial class Melee
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void PrimaryInputCancel(InputAction.CallbackContext context)
     {
-        _attacking = false;
         _curTarget[0] = null;
         _curTarget[1] = null;
     }
@@ -113,7 +107,6 @@ public partial class Melee
     private void StartAttacking(Transform target, int side, bool forced, Vector3 localHitPoint)
     {
         _lastAttackTime = Time.time;
-        _attacking = true;
         _curTarget[side] = target;
         _targetHitPoint[side] = localHitPoint;
         HitTarget(side);
@@ -191,9 +184,6 @@ public partial class Creature
 
 public partial class PlayerVitals
 {
-    // The last push this player got from a hit.
-    public Vector3 LastKnockback;
-
     // A hit from this peer's player: the player is hurt (on the server) and pushed by the force.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void LocalHit(Player playerWhoHit, ref int damage, ref Vector3 force)
@@ -204,7 +194,6 @@ public partial class PlayerVitals
             TakeDamage(damage, position, force.normalized, true);
             ObserverHit(playerWhoHit, position, force.normalized, damage, DamageType.Melee);
         }
-        LastKnockback = force;
         _player.Transform.position += force * Time.fixedDeltaTime;
     }
 

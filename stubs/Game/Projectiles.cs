@@ -257,16 +257,10 @@ public class ProjectileManager : MonoBehaviour
             player.Vitals.ObserverHit(projectile.Owner, hit.point, direction, projectile.Damage, DamageType.Bullet);
         }
     }
-
-    internal void Clear()
-    {
-        foreach (var type in _types.Values)
-            type.Projectiles.Clear();
-    }
 }
 
 // A shot as the other peers need it: shooter, weapon, first id, muzzle position and each projectile's velocity.
-internal readonly record struct ShotFiredBroadcast(int OwnerId, int WeaponId, byte ItemId, uint FirstId, Vector3 Position, Vector3[] Velocities) : IBroadcast;
+internal readonly record struct ShotFiredBroadcast(int OwnerId, int WeaponId, uint FirstId, Vector3 Position, Vector3[] Velocities) : IBroadcast;
 
 // A slot-machine roll from the server: roller, the slots' items and skins, the winning slot.
 internal readonly record struct SlotRollBroadcast(int RollerId, byte[] ItemIds, byte[] Skins, byte Rolled) : IBroadcast;
@@ -280,7 +274,6 @@ internal static class CombatNet
         {
             w.WriteInt32(m.OwnerId);
             w.WriteInt32(m.WeaponId);
-            w.WriteUInt8Unpacked(m.ItemId);
             w.WriteUInt32(m.FirstId);
             w.WriteVector3(m.Position);
             w.WriteInt32(m.Velocities.Length);
@@ -291,13 +284,12 @@ internal static class CombatNet
         {
             var ownerId = r.ReadInt32();
             var weaponId = r.ReadInt32();
-            var itemId = r.ReadUInt8Unpacked();
             var firstId = r.ReadUInt32();
             var position = r.ReadVector3();
             var velocities = new Vector3[r.ReadInt32()];
             for (var i = 0; i < velocities.Length; i++)
                 velocities[i] = r.ReadVector3();
-            return new ShotFiredBroadcast(ownerId, weaponId, itemId, firstId, position, velocities);
+            return new ShotFiredBroadcast(ownerId, weaponId, firstId, position, velocities);
         });
         GenericWriter<SlotRollBroadcast>.SetWrite((w, m) =>
         {
@@ -325,7 +317,7 @@ internal static class CombatNet
         var velocities = new Vector3[made.Count];
         for (var i = 0; i < made.Count; i++)
             velocities[i] = made[i].Velocity;
-        InstanceFinder.ClientManager.Broadcast(new ShotFiredBroadcast(owner.ObjectId, weapon.ObjectId, weapon.ID, made[0].Id, position, velocities));
+        InstanceFinder.ClientManager.Broadcast(new ShotFiredBroadcast(owner.ObjectId, weapon.ObjectId, made[0].Id, position, velocities));
     }
 
     internal static void SendRoll(Player roller, byte[] itemIds, byte[] skins, byte rolled) =>
@@ -351,7 +343,7 @@ internal static class CombatNet
         var manager = ProjectileManager.Instance;
         if (!owner || owner.IsOwner || !manager || message.Velocities.Length == 0)
             return;
-        var weapon = GameNet.Find(message.WeaponId) as Weapon ?? owner.Holding.HeldItem as Weapon ?? GameInfo.IDToItem(message.ItemId) as Weapon;
+        var weapon = GameNet.Find(message.WeaponId) as Weapon;
         if (!weapon || weapon.WeaponInfo == null)
             return;
         if (message.Velocities.Length == 1)

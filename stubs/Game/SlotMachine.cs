@@ -141,7 +141,6 @@ public class MachineSlot : MonoBehaviour
     private Image _outline;
 
     public byte ItemID { get; private set; } = SlotMachineManager.EmptySlot;
-    public byte SkinIndex { get; private set; }
 
     internal void Setup(TextMeshProUGUI itemText, Image outline)
     {
@@ -154,7 +153,6 @@ public class MachineSlot : MonoBehaviour
     public void SetIndex(byte itemID, byte skinIndex)
     {
         ItemID = itemID;
-        SkinIndex = skinIndex;
         var item = itemID == SlotMachineManager.EmptySlot ? null : GameInfo.IDToItem(itemID);
         _itemText.text = item ? $"{item.GetName()} (skin {skinIndex + 1})" : "";
         _outline.enabled = item;

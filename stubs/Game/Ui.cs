@@ -1,5 +1,4 @@
 // Stand-in for the game: the HUD (vitals with poison and fire indicators), the weapon inspection UI and input sprites, plain; only what the plug-ins and the start call.
-using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
@@ -56,8 +55,6 @@ public class VitalsUI : MonoBehaviour
 
 public class WeaponUI : MonoBehaviour
 {
-    public static WeaponUI Instance;
-
     private Item _inspectedItem;
     private string _extraDescription = "";
     private TextMeshProUGUI _inspectText;
@@ -65,8 +62,6 @@ public class WeaponUI : MonoBehaviour
     public string Text => _inspectText.text;
 
     internal void Setup(TextMeshProUGUI inspectText) => _inspectText = inspectText;
-
-    private void Awake() => Instance = this;
 
     // Starts showing an item (null hides): its extra lines, then the text.
     public string Inspect(Item item)
@@ -110,9 +105,6 @@ public static class InputSchemeSelection
 
 public static class SpriteManager
 {
-    // Sprite names per action and scheme; the stand-in has no input sprites unless one is added here.
-    public static readonly Dictionary<(string Action, InputScheme Scheme), string> Sprites = new();
-
-    public static string InputToSpriteName(InputAction action, InputScheme scheme) =>
-        action != null && Sprites.TryGetValue((action.name, scheme), out var sprite) ? sprite : null;
+    // The input's sprite name for the scheme; the stand-in has no input sprites (art), so none.
+    public static string InputToSpriteName(InputAction action, InputScheme scheme) => null;
 }
