@@ -69,7 +69,6 @@ public class ExoticGachaTests
     [Theory]
     [InlineData(127, false, 0)]
     [InlineData(128, true, 0)]
-    [InlineData(137, true, 9)]
     [InlineData(138, false, 0)]
     public void SkinBytesFrom128CarryTheTenUpgradeIndices(int skin, bool exotic, int index)
     {

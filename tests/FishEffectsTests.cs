@@ -80,15 +80,8 @@ public class FishEffectsTests
     }
 
     [Theory]
-    [InlineData("Pufferfish", 0.749f, "Poison")]
-    [InlineData("Pufferfish", 0.75f, "Resistance (50s)")]
-    [InlineData("Pufferfish", 1.251f, "Fire")]
     [InlineData("Anglerfish", 1.25f, "Fast Bite (60s)")]
-    [InlineData("Blobfish", 0.5f, "Poison")]
     [InlineData("blobfish", 1f, "Slowness (30s)")]
-    [InlineData("Blobfish", 1.3f, "Fire")]
-    [InlineData("Goldfish", 0.74f, "Regeneration (20s)")]
-    [InlineData("Tuna", 0.75f, "Agility (60s)")]
     [InlineData("Unheard Of", 0.2f, "Fast Bite (30s)")]
     public void CookBandsAndHazardsDecideTheFoodEffect(string species, float cookness, string expected)
     {

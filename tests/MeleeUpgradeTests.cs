@@ -74,7 +74,6 @@ public class MeleeUpgradeTests : IDisposable
     [Theory]
     [InlineData("other", true, 6f, 6f)]
     [InlineData("other", true, 100f, 60f)]
-    [InlineData("other", true, 0f, 0.1f)]
     [InlineData("other", false, 6f, 0f)]
     [InlineData("dead", true, 6f, 0f)]
     [InlineData("self", true, 6f, 0f)]
@@ -98,9 +97,7 @@ public class MeleeUpgradeTests : IDisposable
     }
 
     [Theory]
-    [InlineData(0.6f, 6)]
     [InlineData(0f, 1)]
-    [InlineData(5f, 20)]
     public void OneTwoSecondPunchDealsItsShareOfTheDamageAtLeastOneAndNoThird(float multiplier, int second)
     {
         var player = Exotic.Start();

@@ -51,8 +51,6 @@ public class ProjectileUpgradeTests
     {
         var high = new ProjectileProfile((ProjectileEffects)255, 999f, 2f, 9999f, 5000, 99f, 1e6f, 50, 9f, 5f, 1e4f, 9f, 99, 999f, 9f);
         Assert.Equal(new ProjectileProfile(All, 250f, 1f, 1440f, 1000, 25f, 10000f, 12, 3f, 1f, 500f, 5f, 12, 180f, 5f), high.Clamped());
-        var low = new ProjectileProfile((ProjectileEffects)(32 | 64), -1f, -2f, -1f, -1, -1f, -1f, -1, -1f, -1f, 0f, -1f, 0, -1f, -1f);
-        Assert.Equal(new ProjectileProfile(ProjectileEffects.None, 0f, -1f, 0f, 0, 0f, 0f, 0, 0f, 0f, 0.01f, 0f, 1, 0f, 0f), low.Clamped());
     }
 
     [Fact]

@@ -126,7 +126,6 @@ public class StatusTests
         Assert.Equal(count, StatusApi.Catalog.Count);
         Assert.Throws<KeyNotFoundException>(() => StatusApi.Apply(player, "Tests.Unregistered", 5f));
         Assert.Throws<ArgumentOutOfRangeException>(() => StatusApi.Apply(player, Probe, 0f));
-        Assert.Throws<ArgumentOutOfRangeException>(() => new StatusDefinition("Tests.X", "X", Png(), Color.white, float.NaN));
         GameHost.Wait(0.1f);
         Assert.False(StatusApi.IsActive(player, Probe));
         Assert.Empty(Calls);

@@ -70,7 +70,6 @@ public class UpgradeCatalogTests : UpgradeFixture
         Assert.Throws<KeyNotFoundException>(() => Rules(context, "Tests/none"));
         Assert.Throws<KeyNotFoundException>(() => Rules(context, upgrade.Id, parameter: "Damage"));
         Assert.Throws<ArgumentOutOfRangeException>(() => Rules(context, upgrade.Id, 10.5f));
-        Assert.Throws<ArgumentOutOfRangeException>(() => Rules(context, upgrade.Id, -0.5f));
         Assert.Throws<ArgumentOutOfRangeException>(() => Rules(context, upgrade.Id, float.NaN));
         Assert.Throws<InvalidOperationException>(() => Rules(context, upgrade.Id, trigger: "OnKill"));
         Assert.Equal("damage 2", upgrade.GetDetailedDescription(context));

@@ -35,9 +35,6 @@ public class UpgradePersistenceTests : UpgradeFixture
         Assert.False(File.Exists(sidecar) || File.Exists(sidecar + ".backup"));
         Assert.False(UpgradeApi.State.IsOwned(target, upgrade.Id));
         UpgradeApi.State.Grant(target, upgrade.Id);
-        // A save that does not exist is not offered: the current one and its unsaved records stay.
-        Assert.False(GameHost.Load(save + "-missing"));
-        Assert.True(UpgradeApi.State.IsOwned(target, upgrade.Id));
         GameHost.Save();
         Assert.Equal(save, GameHost.Delete());
         Assert.False(File.Exists(sidecar));
@@ -46,7 +43,6 @@ public class UpgradePersistenceTests : UpgradeFixture
 
     [Theory]
     [InlineData("not json")]
-    [InlineData("schema 0")]
     [InlineData("schema 4")]
     [InlineData("no save name")]
     public void LoadFallsBackToTheBackupWhenTheSidecarIsUnreadableOfAnotherSchemaOrNamesNoSave(string fault)

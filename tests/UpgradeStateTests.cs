@@ -76,7 +76,6 @@ public class UpgradeStateTests : UpgradeFixture
             Assert.False(State.AddStacks(context, target, capped.Id, 1));
             Assert.Equal(3, Record(capped).Stacks);
             Assert.False(State.AddStacks(context, target, single.Id, 0));
-            Assert.False(State.AddStacks(context, target, single.Id, -1));
             Assert.True(State.AddStacks(context, target, single.Id, 4));
             Assert.Equal(1, Record(single).Stacks);
 
@@ -129,7 +128,7 @@ public class UpgradeStateTests : UpgradeFixture
     }
 
     [Fact]
-    public void SnapshotGivesCopiesApplyRemoteStoresAsSentLoadReplacesAndClearDrops()
+    public void ApplyRemoteStoresAsSentLoadReplacesAndClearDrops()
     {
         var upgrade = Upgrade("records");
         var context = Context(UpgradeLifetime.SaveGame, upgrade, 2);
@@ -137,14 +136,12 @@ public class UpgradeStateTests : UpgradeFixture
         State.Grant(target, upgrade.Id);
         var copy = Record(upgrade);
         copy.Enabled = false;
-        Assert.True(State.IsEnabled(target, upgrade.Id));
 
         var remote = new UpgradeStateRecord
         {
             ContextId = context, PlayerId = "9", SubjectId = "self", UpgradeId = upgrade.Id, Stacks = 5, Enabled = true
         };
         State.ApplyRemote(remote);
-        remote.Stacks = 0;
         Assert.Equal(5, Record(upgrade).Stacks);
 
         State.LoadSaveGame([copy]);

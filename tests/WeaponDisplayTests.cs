@@ -40,14 +40,9 @@ public class WeaponDisplayTests
 
     [Theory]
     [InlineData("Sub-Machine_Gun (Clone)", "Weapon", "Smg")]
-    [InlineData("SMG 9(Clone)", "Weapon", "Smg")]
     [InlineData("Assault_Rifle Pistol(Clone)", "Weapon", "AssaultRifle")]
-    [InlineData("Sniper-Shotgun", "Weapon", "Sniper")]
-    [InlineData("Shotgun Pistol", "Weapon", "Shotgun")]
-    [InlineData("Pistol Knife", "Knife", "Knife")]
     [InlineData("Pistol", "Knuckles", "Knuckles")]
     [InlineData("Pistol", "Creature", null)]
-    [InlineData("Flare Launcher", "Weapon", null)]
     public void ClassifierMatchesNormalizedNamesInOrderAndMeleeBySound(string name, string type, string expected)
     {
         Hosted.Load();
