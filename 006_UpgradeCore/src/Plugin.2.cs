@@ -4,6 +4,8 @@ using System;
 
 namespace UpgradeCore;
 
+// The older Plugin (0.1.0), superseded by the one in Plugin.cs; kept out of the build.
+#if UPGRADECORE_0_1
 [BepInPlugin(Id, "Upgrade Core", "0.1.0")]
 public class Plugin : BaseUnityPlugin
 {
@@ -25,3 +27,4 @@ public class Plugin : BaseUnityPlugin
     public static string Name => "Upgrade Core";
     public static string Version => "0.1.0";
 }
+#endif

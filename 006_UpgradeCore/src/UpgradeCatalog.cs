@@ -6,6 +6,8 @@ using System.Linq;
 
 namespace UpgradeCore;
 
+// The older UpgradeApi and UpgradeCatalog, superseded by the ones in UpgradeApi.cs; kept out of the build.
+#if UPGRADECORE_0_1
 public static class UpgradeApi
 {
 	private static readonly List<UpgradeDefinition> Ordered = new();
@@ -72,3 +74,4 @@ public sealed class UpgradeCatalog
 		(acquisitionTag == null || definition.HasAcquisitionTag(acquisitionTag)) &&
 		(definition.IsCompatible?.Invoke(target) ?? true);
 }
+#endif

@@ -6,6 +6,8 @@ using UnityEngine;
 
 namespace UpgradeCore;
 
+// The older UpgradeDefinition, superseded by the one in UpgradeApi.cs; kept out of the build.
+#if UPGRADECORE_0_1
 public sealed class UpgradeDefinition
 {
 	private readonly byte[] _iconPng;
@@ -59,3 +61,4 @@ public sealed class UpgradeDefinition
 		return value;
 	}
 }
+#endif
