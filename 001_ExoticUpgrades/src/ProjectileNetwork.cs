@@ -217,7 +217,12 @@ internal static class ProjectileNetwork
         BroadcastAuthenticated(new ExplosionEventBroadcast(message.Position, shot.Profile.ExplosionRadius, shot.Profile.ExplosionForce));
     }
 
-    private static void OnClientShot(ShotBroadcast message, Channel channel) => ApplyShot(message);
+    private static void OnClientShot(ShotBroadcast message, Channel channel)
+    {
+        // The owner applied its own shot in SendShot; its echo would wait for a projectile that may be gone.
+        if (PlayerFor(message.OwnerObjectId) is { } owner && owner.Owner.IsLocalClient) return;
+        ApplyShot(message);
+    }
     private static void OnClientTarget(HomingTargetBroadcast message, Channel channel) => HomingBullets.SetTarget(new ProjectileKey(message.OwnerObjectId, message.ProjectileId), message.TargetObjectId);
     private static void OnClientExplosion(ExplosionEventBroadcast message, Channel channel) => ExplosiveBullets.PlayExplosion(message.Position, message.Radius, message.Force);
 
