@@ -101,8 +101,8 @@ internal static class UpgradeNetwork
         if (!player || !player.Owner.IsLocalClient || !InstanceFinder.ClientManager) return;
         if (upgrades.Count > MaximumLegacyEntries)
             throw new ArgumentOutOfRangeException(nameof(upgrades));
-        LegacyUpgrade[] safeList = new List<LegacyUpgrade>(upgrades).ToArray();
-        InstanceFinder.ClientManager.Broadcast(new LegacyImportBroadcast(player.ObjectId, safeList));
+        InstanceFinder.ClientManager.Broadcast(
+            new LegacyImportBroadcast(player.ObjectId, new List<LegacyUpgrade>(upgrades).ToArray()));
     }
 
     internal static void RequestSetEnabled(
@@ -185,17 +185,17 @@ internal static class UpgradeNetwork
     private static void ImportLegacy(Player player, IEnumerable<LegacyUpgrade> upgrades)
     {
         int applied = 0;
-        foreach (LegacyUpgrade item in upgrades)
+        foreach (LegacyUpgrade upgrade in upgrades)
         {
-            Item owner = GameInfo.IDToItem(item.ItemId);
-            if (!owner || !UpgradeApi.Catalog.TryGet(item.UpgradeId, out UpgradeDefinition definition))
+            Item item = GameInfo.IDToItem(upgrade.ItemId);
+            if (!item || !UpgradeApi.Catalog.TryGet(upgrade.UpgradeId, out UpgradeDefinition definition))
                 continue;
-            UpgradeTarget target = UpgradeTarget.ForItemModel(player, owner);
+            UpgradeTarget target = UpgradeTarget.ForItemModel(player, item);
             if (!definition.CompatibleWith(target)) continue;
             if (UpgradeApi.State.AddStacks(UpgradeApi.Contexts.ActiveId, target, definition.Id, 1))
             {
                 applied++;
-                if (!item.Enabled)
+                if (!upgrade.Enabled)
                     UpgradeApi.State.SetEnabled(UpgradeApi.Contexts.ActiveId, target, definition.Id, false);
             }
         }

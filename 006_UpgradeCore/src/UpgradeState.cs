@@ -31,18 +31,18 @@ public sealed class UpgradeState
 
 	public bool IsOwned(UpgradeTarget target, string upgradeId)
 	{
-		var value = CompatibleDefinition(target, upgradeId);
+		var definition = CompatibleDefinition(target, upgradeId);
 		if (IsSaveGame(ActiveId)) return Record(ActiveId, target, upgradeId) is { Stacks: > 0 };
-		return Entry(_owned, target, value, "Owned", false).Value;
+		return Entry(_owned, target, definition, "Owned", false).Value;
 	}
 
 	public bool IsEnabled(UpgradeTarget target, string upgradeId)
 	{
-		var value = CompatibleDefinition(target, upgradeId);
+		var definition = CompatibleDefinition(target, upgradeId);
 		if (IsSaveGame(ActiveId)) return Record(ActiveId, target, upgradeId) is { Stacks: > 0, Enabled: true };
 		// An upgrade counts as enabled only when owned; a newly granted one defaults to enabled.
-		return Entry(_owned, target, value, "Owned", false).Value &&
-		       Entry(_enabled, target, value, "Enabled", true).Value;
+		return Entry(_owned, target, definition, "Owned", false).Value &&
+		       Entry(_enabled, target, definition, "Enabled", true).Value;
 	}
 
 	public bool SetEnabled(UpgradeTarget target, string upgradeId, bool enabled) =>
@@ -50,7 +50,7 @@ public sealed class UpgradeState
 
 	public bool SetEnabled(string contextId, UpgradeTarget target, string upgradeId, bool enabled)
 	{
-		var value = CompatibleDefinition(target, upgradeId);
+		var definition = CompatibleDefinition(target, upgradeId);
 		if (IsSaveGame(contextId))
 		{
 			var record = Record(contextId, target, upgradeId);
@@ -63,20 +63,20 @@ public sealed class UpgradeState
 			}
 
 			record.Enabled = enabled;
-			EnabledChanged?.Invoke(target, value, enabled);
+			EnabledChanged?.Invoke(target, definition, enabled);
 			UpgradeNetwork.Broadcast(record.Copy());
 			return true;
 		}
 		// Unowned upgrades cannot change enabled state, and setting the current value does nothing
 		// and does not save.
-		if (!Entry(_owned, target, value, "Owned", false).Value) return false;
+		if (!Entry(_owned, target, definition, "Owned", false).Value) return false;
 
-		var enabledEntry = Entry(_enabled, target, value, "Enabled", true);
+		var enabledEntry = Entry(_enabled, target, definition, "Enabled", true);
 		if (enabledEntry.Value == enabled) return false;
 
 		enabledEntry.Value = enabled;
 		Save();
-		EnabledChanged?.Invoke(target, value, enabled);
+		EnabledChanged?.Invoke(target, definition, enabled);
 		return true;
 	}
 
@@ -89,21 +89,21 @@ public sealed class UpgradeState
 	/// </summary>
 	public bool AddStacks(string contextId, UpgradeTarget target, string upgradeId, int count)
 	{
-		var value = CompatibleDefinition(target, upgradeId);
+		var definition = CompatibleDefinition(target, upgradeId);
 		if (!IsSaveGame(contextId))
 		{
-			var owned = Entry(_owned, target, value, "Owned", false);
+			var owned = Entry(_owned, target, definition, "Owned", false);
 			if (count <= 0 || owned.Value) return false;
 
 			owned.Value = true;
 			Save();
-			Granted?.Invoke(target, value);
+			Granted?.Invoke(target, definition);
 			return true;
 		}
 
 		var key = Key(contextId, target, upgradeId);
 		_records.TryGetValue(key, out var record);
-		int stacks = Math.Min(UpgradeApi.Contexts.Rules(contextId, value).MaxStacks, (record?.Stacks ?? 0) + Math.Max(0, count));
+		int stacks = Math.Min(UpgradeApi.Contexts.Rules(contextId, definition).MaxStacks, (record?.Stacks ?? 0) + Math.Max(0, count));
 		if (stacks <= (record?.Stacks ?? 0)) return false;
 
 		record ??= _records[key] = new UpgradeStateRecord
@@ -112,7 +112,7 @@ public sealed class UpgradeState
 			SubjectId = key.SubjectId, UpgradeId = key.UpgradeId, Enabled = true
 		};
 		record.Stacks = stacks;
-		Granted?.Invoke(target, value);
+		Granted?.Invoke(target, definition);
 		UpgradeNetwork.Broadcast(record.Copy());
 		return true;
 	}
@@ -157,8 +157,7 @@ public sealed class UpgradeState
 		if (!UpgradeApi.Catalog.TryGet(upgradeId, out var definition))
 			throw new KeyNotFoundException($"Upgrade '{upgradeId}' is not registered.");
 
-		var compatible = definition.CompatibleWith(target);
-		if (!compatible)
+		if (!definition.CompatibleWith(target))
 			throw new InvalidOperationException($"Upgrade '{upgradeId}' is not compatible with this target.");
 
 		return definition;
