@@ -16,14 +16,14 @@ internal static class EffectNetwork
             // Only Regeneration gets a periodic tick; every other status registers with a zero
             // interval and no callback, so its effect comes from the patches checking whether it
             // is active.
-            var timed = effect == TimedEffect.Regeneration;
+            var regenerates = effect == TimedEffect.Regeneration;
             StatusApi.Register(new StatusDefinition(
                 StatusId(effect),
                 TimedEffects.DisplayName(effect),
                 LoadPng(style.Resource),
                 style.Color,
-                tickInterval: timed ? RegenerationInterval : 0f,
-                onTick: timed ? TickRegeneration : null,
+                tickInterval: regenerates ? RegenerationInterval : 0f,
+                onTick: regenerates ? TickRegeneration : null,
                 removeOnDeath: true));
         }
     }

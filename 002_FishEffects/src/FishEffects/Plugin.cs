@@ -44,18 +44,17 @@ public class Plugin : BaseUnityPlugin
 
         private static void Postfix(Player __1, ConsumedFood __state)
         {
-            var consumedFood = __state;
             if (!__1 || __1.IsDeinitializing)
                 return;
 
             // A default state, with no creature, has no effect and no luck, so nothing is applied.
-            if (consumedFood.Effect.HasEffect)
+            if (__state.Effect.HasEffect)
             {
-                consumedFood.Effect.Apply(__1);
-                Log.LogDebug($"Applied {consumedFood.Effect} to {__1.SteamName}.");
+                __state.Effect.Apply(__1);
+                Log.LogDebug($"Applied {__state.Effect} to {__1.SteamName}.");
             }
 
-            if (consumedFood.GrantsLuck)
+            if (__state.GrantsLuck)
                 LuckEffect.Activate(__1);
         }
     }
@@ -110,9 +109,8 @@ public class Plugin : BaseUnityPlugin
 
         private static void Postfix(ref float ____walkSpeed, ref float ____sprintSpeed, Speeds __state)
         {
-            var originalSpeeds = __state;
-            ____walkSpeed = originalSpeeds.Walk;
-            ____sprintSpeed = originalSpeeds.Sprint;
+            ____walkSpeed = __state.Walk;
+            ____sprintSpeed = __state.Sprint;
         }
     }
 
