@@ -31,7 +31,7 @@ internal static class ExplosiveBullets
     {
         _damage = config.Bind("Explosive Bullets", "Damage", DefaultDamage,
             "Explosion damage dealt to each creature in range, in addition to the direct bullet hit.");
-        _radius = config.Bind("Explosive Bullets", "Radius", 5f,
+        _radius = config.Bind("Explosive Bullets", "Radius", DefaultRadius,
             "Damage and item-force radius in metres.");
         _itemForce = config.Bind("Explosive Bullets", "ItemForce", DefaultItemForce,
             "Explosion force applied to nearby loose items.");

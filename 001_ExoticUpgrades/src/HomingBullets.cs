@@ -5,7 +5,6 @@ namespace ExoticUpgrades
     using System.Collections.Generic;
     using BepInEx.Configuration;
     using UnityEngine;
-    using PhysicsCreature = global::Creature;
 
     /// <summary>Steers opted-in projectiles toward nearby living creatures.</summary>
     internal static class HomingBullets
@@ -99,7 +98,7 @@ namespace ExoticUpgrades
             // Expired keys and newly acquired targets are collected during the loop and applied
             // afterwards, because Tracked cannot be modified while it is being enumerated.
             List<ProjectileKey> expired = null;
-            List<(Projectile Projectile, PhysicsCreature Target)> acquired = null;
+            List<(Projectile Projectile, Creature Target)> acquired = null;
             foreach (var (key, tracked) in Tracked)
             {
                 if (!UpdateProjectile(manager, tracked, out var newTarget))
@@ -109,7 +108,7 @@ namespace ExoticUpgrades
                 }
                 else if (newTarget)
                 {
-                    acquired ??= new List<(Projectile, PhysicsCreature)>();
+                    acquired ??= new List<(Projectile, Creature)>();
                     acquired.Add((tracked.Projectile, newTarget));
                 }
             }
@@ -121,7 +120,7 @@ namespace ExoticUpgrades
         private static bool UpdateProjectile(
             ProjectileManager manager,
             HomingProjectile tracked,
-            out PhysicsCreature acquired)
+            out Creature acquired)
         {
             var projectile = tracked.Projectile;
             acquired = null;
@@ -143,7 +142,7 @@ namespace ExoticUpgrades
 
             if (target)
             {
-                var desired = ((Item)target).Rig.worldCenterOfMass - projectile.Position;
+                var desired = target.Rig.worldCenterOfMass - projectile.Position;
                 // The turn is capped per physics step. At 180 degrees per second and a 0.02 s
                 // fixed step, that allows about 0.063 rad, or 3.6 degrees, per step.
                 var maxRadians = tracked.Profile.HomingTurnSpeed
@@ -156,7 +155,7 @@ namespace ExoticUpgrades
         }
 
         private static void ShareTargets(
-            List<(Projectile Projectile, PhysicsCreature Target)> acquired)
+            List<(Projectile Projectile, Creature Target)> acquired)
         {
             if (acquired == null)
                 return;
@@ -190,11 +189,11 @@ namespace ExoticUpgrades
                 throw new InvalidOperationException("Homing steering validation failed.");
         }
 
-        private static PhysicsCreature NearestTarget(
+        private static Creature NearestTarget(
             Projectile projectile,
             ProjectileProfile profile)
         {
-            PhysicsCreature best = null;
+            Creature best = null;
             var range = profile.HomingRange;
             // Squared distances are compared throughout, which avoids a square root per candidate.
             // With a range of 60, the starting bound is 3600.
@@ -203,7 +202,7 @@ namespace ExoticUpgrades
             var direction = projectile.Velocity.normalized;
             // Several items can resolve to the same creature, so each creature is tested only
             // once.
-            var seen = new HashSet<PhysicsCreature>();
+            var seen = new HashSet<Creature>();
 
             // Team and allegiance are deliberately ignored here.
             foreach (var item in ItemManager.Items.Values)
@@ -219,7 +218,7 @@ namespace ExoticUpgrades
                     continue;
 
                 var offset =
-                    ((Item)candidate).Rig.worldCenterOfMass - projectile.Position;
+                    candidate.Rig.worldCenterOfMass - projectile.Position;
                 var distance = offset.sqrMagnitude;
                 // The cone test compares the cosine of the angle from the flight direction. At the
                 // default of -0.25, targets up to roughly 104 degrees off the nose qualify.
@@ -234,7 +233,7 @@ namespace ExoticUpgrades
             return best;
         }
 
-        private static PhysicsCreature CreatureFor(
+        private static Creature CreatureFor(
             int objectId)
         {
             // Negative ids stand for "no target", so the lookup is skipped.
@@ -243,7 +242,7 @@ namespace ExoticUpgrades
 
             foreach (var item in ItemManager.Items.Values)
             {
-                if (item && ((FishNet.Object.NetworkBehaviour)item).ObjectId == objectId &&
+                if (item && item.ObjectId == objectId &&
                     item.Creature && !item.Creature.IsDead)
                     return item.Creature;
             }

@@ -145,9 +145,8 @@ internal static class ProjectileNetwork
     private static void CleanupProjectiles()
     {
         List<ProjectileKey>? expired = null;
-        foreach (var pair in PendingProjectiles)
+        foreach (var (key, projectile) in PendingProjectiles)
         {
-            var key = pair.Key; var projectile = pair.Value;
             if (!projectile.Owner || !ProjectileManager.Instance ||
                 !ProjectileManager.Instance.GetType(projectile.TypeId).Projectiles.Contains(projectile))
             {
@@ -162,9 +161,8 @@ internal static class ProjectileNetwork
     private static void CleanupServerShots(float now)
     {
         List<ProjectileKey>? expired = null;
-        foreach (var pair in ServerShots)
+        foreach (var (key, shot) in ServerShots)
         {
-            var key = pair.Key; var shot = pair.Value;
             if (now >= shot.ExpiresAt)
             {
                 expired ??= new List<ProjectileKey>();

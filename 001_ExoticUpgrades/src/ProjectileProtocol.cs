@@ -221,7 +221,7 @@ namespace ExoticUpgrades
             // Effects is masked down to the five known flags, so any other bits in a received
             // value are dropped. For example, Homing | SplitShot plus one unknown bit comes out as
             // Homing | SplitShot.
-            var clone = this with
+            return this with
             {
                 Effects = Effects & (ProjectileEffects.Homing | ProjectileEffects.Explosive |
                                      ProjectileEffects.Ricochet | ProjectileEffects.SlowMo |
@@ -241,7 +241,6 @@ namespace ExoticUpgrades
                 SplitSpread = Mathf.Clamp(SplitSpread, 0f, 180f),
                 SplitDamage = Mathf.Clamp(SplitDamage, 0f, 5f)
             };
-            return clone;
         }
 
         /// <summary>

@@ -62,7 +62,7 @@ internal static class UpgradeState
     /// "LanvoRo.ExoticUpgrades/cleave" gives "cleave".
     /// </summary>
     private static ExoticUpgrade New(string localId, string name, string icon, Color color, UpgradeTargets targets) =>
-        new("LanvoRo.ExoticUpgrades/" + localId, name, icon, color, targets);
+        new(ProviderId + "/" + localId, name, icon, color, targets);
 
     internal static readonly ExoticUpgrade Homing = New("homing-bullets", "Homing Bullets", "HOM.png", new Color32(182, 108, 255, 255), UpgradeTargets.ProjectileWeapon);
     internal static readonly ExoticUpgrade Explosive = New("explosive-bullets", "Explosive Bullets", "EXP.png", new Color32(255, 138, 42, 255), UpgradeTargets.ProjectileWeapon);
@@ -90,7 +90,6 @@ internal static class UpgradeState
         _legacyConfig = config;
         foreach (var entry in Upgrades)
         {
-            var captured = entry;
             // The "gacha" tag is what CompatibleUpgradeIndices queries; the predicate rejects
             // targets without an Item before testing compatibility.
             UpgradeApi.Register(new UpgradeDefinition(
@@ -99,7 +98,7 @@ internal static class UpgradeState
                 UpgradeCore.UpgradeScope.ItemModel,
                 ReadIconPng(entry.IconResource),
                 entry.BadgeColor,
-                target => target.Item && IsCompatible(target.Item, captured),
+                target => target.Item && IsCompatible(target.Item, entry),
                 ["gacha"]));
         }
     }
@@ -206,7 +205,7 @@ internal static class UpgradeState
     internal static bool SupportsExoticUpgrades(Item item) => CompatibleUpgradeIndices(item).Length != 0;
 
     internal static bool SupportsProjectileUpgrades(Weapon weapon) =>
-        weapon && !((Item)weapon).Melee && ProjectileManager.Instance &&
+        weapon && !weapon.Melee && ProjectileManager.Instance &&
         WeaponInfoField.GetValue(weapon) is WeaponInfo { ProjectileType: var type } && !ProjectileManager.Instance!.GetType(type).IsHitScan;
 
     /// <summary>
@@ -265,11 +264,7 @@ internal static class UpgradeState
         if (!enabled) UpgradeApi.State.SetEnabled(target, upgrade.Id, false);
     }
 
-    private static UpgradeTarget Target(Item item)
-    {
-        var key = Key(item);
-        return UpgradeTarget.ForItemModel(key.Player, item);
-    }
+    private static UpgradeTarget Target(Item item) => UpgradeTarget.ForItemModel(Key(item).Player, item);
     /// <summary>
     /// Items without a holder are attributed to the local player.
     /// </summary>
